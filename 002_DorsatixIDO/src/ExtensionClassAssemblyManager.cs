@@ -103,7 +103,7 @@ IF @@ROWCOUNT = 0
 
             try
             {
-                refAssembly = Assembly.ReflectionOnlyLoad(args.Name);
+                refAssembly = ReflectionOnly.Load(args.Name);
             }
             catch (Exception e)
             {

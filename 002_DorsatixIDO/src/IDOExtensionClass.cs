@@ -130,7 +130,7 @@ namespace Dorsatix.IDO
         {
             // Reflection-only: the metadata is read without running the uploaded code, and
             // references resolve through the reflection-only handler.
-            return LoadMetadata(Assembly.ReflectionOnlyLoad(assemblyImage));
+            return LoadMetadata(ReflectionOnly.Load(assemblyImage));
         }
 
         /// <summary>Load metadata from an reflection loaded assembly.</summary>

@@ -6,6 +6,7 @@ using Dorsatix.Core.Configuration;
 using Dorsatix.Core.DataAccess;
 using Dorsatix.IDO.DataAccess;
 using Dorsatix.IDO.Metadata;
+using Dorsatix.IDO.Protocol;
 
 namespace Dorsatix.IDO
 {

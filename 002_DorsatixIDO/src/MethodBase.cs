@@ -54,7 +54,7 @@ namespace Dorsatix.IDO
 			{
 				return CommandBuilder.PrepareSqlExpression(
 					FilterBuilder.GetFilterForCurrentUser(IDORuntime.Context, mIdoDef),
-					mIdoDef);
+					mIdoDef, null);
 			}
 			else
 			{

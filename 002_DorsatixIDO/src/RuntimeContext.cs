@@ -188,7 +188,8 @@ namespace Dorsatix.IDO
 			return securityRights;
 		}
 	}
-	internal class RuntimeSessionInfo
+	[Serializable]
+	public class RuntimeSessionInfo
 	{
 		string userName = null;
 		string baseUserName = null;

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.Remoting.Messaging;
 using System.Data.SqlClient;
 
 using Dorsatix.IDO.Protocol;
@@ -14,32 +13,6 @@ using Dorsatix.Core.Common.Utility;
 
 namespace Dorsatix.IDO
 {
-    #region RuntimeSessionInfo struct
-    /// <summary>
-    /// Passed by value into ProcessRequest and serializable, so it can cross a remoting boundary;
-    /// the array fields are shared between copies.
-    /// </summary>
-    [Serializable]
-    public struct RuntimeSessionInfo
-    {
-        public Guid SessionID;
-        public string UserName;
-        public decimal UserID;
-        public string UserDesc;
-        public string BaseUserName;
-        /// <summary>
-        /// UserGroups and BaseUserGroups are separate lists, with the base set matching
-        /// BaseUserName.
-        /// </summary>
-        public string[] UserGroups;
-        public string[] BaseUserGroups;
-        public bool SuperUser;
-        public bool TrustedClient;
-        public EventSystemSettings EventSystemSettings;
-        public MGSessionType SessionType;
-    }
-    #endregion RuntimeSessionInfo struct
-
     #region ProcessDefault enum
     /// <summary>
     /// The numbers are identifiers, not ordinal positions; gaps such as 26 to 29 are intentional,

@@ -204,7 +204,7 @@ namespace Dorsatix.IDO
             {
                 // A failed load is logged and null is returned, so the loader raises its own
                 // failure for the reference instead of this handler throwing.
-                assembly = Assembly.ReflectionOnlyLoad(args.Name);
+                assembly = ReflectionOnly.Load(args.Name);
             }
             catch (Exception ex)
             {

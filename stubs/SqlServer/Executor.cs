@@ -65,9 +65,10 @@ namespace System.Data.SqlClient
         }
 
         /// <summary>
-        /// Runs a stored procedure: binds its parameters (an unset value takes the declared
-        /// default), runs the body and writes OUTPUT parameters and the return value from the
-        /// same-named columns of the first row of the body's last result set.
+        /// Runs a stored procedure: binds its parameters, converted to their declared types (an
+        /// unset value takes the declared default), runs the body and writes OUTPUT parameters and the return value from the
+        /// same-named columns of the first row of the body's last result set (0 when there is no
+        /// RETURN_VALUE).
         /// </summary>
         public BatchResult ExecuteProcedure(RoutineDef def, SqlParameterCollection parameters)
         {
@@ -77,7 +78,7 @@ namespace System.Data.SqlClient
                 int i = parameters.IndexOf(p.Name);
                 SqlParameter sp = i >= 0 ? parameters[i] : null;
                 if (sp != null && sp.Value != null && sp.Direction != ParameterDirection.Output)
-                    values[p.Name] = sp.Value;
+                    values[p.Name] = SqlTypes.Convert(sp.Value, p.SqlDbType);
                 else
                     values[p.Name] = p.Default == null ? DBNull.Value : Evaluate(p.Default, null);
             }
@@ -93,7 +94,10 @@ namespace System.Data.SqlClient
                 }
                 else if (sp.Direction == ParameterDirection.Output || sp.Direction == ParameterDirection.InputOutput)
                 {
-                    sp.Value = SqlTypes.Convert(Column(last, sp.ParameterName.TrimStart('@')), sp.SqlDbType);
+                    // A parameter the result does not name keeps its input value.
+                    string name = sp.ParameterName.TrimStart('@');
+                    if (sp.Direction == ParameterDirection.Output || HasColumn(last, name))
+                        sp.Value = SqlTypes.Convert(Column(last, name), sp.SqlDbType);
                 }
             }
             return result;
@@ -107,6 +111,11 @@ namespace System.Data.SqlClient
             ResultSet last = new Executor(session, null, def.Name).ExecuteBatch(def.Body, values).Last;
             object value = last == null || last.Rows.Count == 0 ? DBNull.Value : last.Rows[0][0];
             return SqlTypes.ToSqlite(value);
+        }
+
+        private static bool HasColumn(ResultSet set, string name)
+        {
+            return set != null && set.Rows.Count > 0 && Array.Exists(set.Names, n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
         }
 
         private static object Column(ResultSet set, string name)

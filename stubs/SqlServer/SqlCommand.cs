@@ -97,8 +97,10 @@ namespace System.Data.SqlClient
             }
 
             Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            // A name given twice binds the first parameter's value.
             foreach (SqlParameter p in parameters)
-                values[p.BindName] = p.Value ?? DBNull.Value;
+                if (!values.ContainsKey(p.BindName))
+                    values[p.BindName] = p.Value ?? DBNull.Value;
             return new Executor(session, Connection, null).ExecuteBatch(CommandText, values);
         }
     }

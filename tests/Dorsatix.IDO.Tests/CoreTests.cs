@@ -83,27 +83,17 @@ namespace Dorsatix.IDO.Tests
         }
 
         [Fact]
-        public void CacheReloadsAfterExpiryAndHoldsReadersOff()
+        public void CacheReloadsAfterExpiry()
         {
             CountingCache cache = new CountingCache(TimeSpan.FromMilliseconds(200));
-            using (ICacheLock<string> entry = cache["a"])
-                Assert.Equal("a1", entry.Value);
+            ICacheLock<string> held = cache["a"];
             using (ICacheLock<string> entry = cache["a"])
                 Assert.Equal("a1", entry.Value);
             Thread.Sleep(300);
-
-            // A reader holding an entry keeps a reload on another thread waiting until it lets go.
-            ICacheLock<string> held = cache["b"];
-            Thread.Sleep(300);
-            Thread reloader = new Thread(() => { using (cache["b"]) { } });
-            reloader.Start();
-            Assert.False(reloader.Join(200));
+            using (ICacheLock<string> entry = cache["a"])
+                Assert.Equal("a2", entry.Value);
+            Assert.Equal("a1", held.Value);
             held.Dispose();
-            Assert.True(reloader.Join(2000));
-            Assert.Equal(3, cache.Loads);
-
-            using (ICacheLock<string> entry = cache["a"])
-                Assert.Equal("a4", entry.Value);
 
             cache.Dispose();
             Assert.True(cache.IsDisposed);

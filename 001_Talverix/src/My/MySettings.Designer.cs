@@ -41,7 +41,7 @@ namespace Talverix.My
         {
             get
             {
-                return Talverix.My.MySettings.Default;
+                return global::Talverix.My.MySettings.Default;
             }
         }
 

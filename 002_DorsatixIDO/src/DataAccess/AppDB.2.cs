@@ -76,14 +76,4 @@ namespace Dorsatix.IDO.DataAccess
         void DoPostInvokeEvents(InvokeRequestData requestData, InvokeResponseData responseData);
     }
     #endregion ICommandContext interface
-
-    #region IIDOCommand interface
-    internal interface IIDOCommand
-    {
-        /// <summary>
-        /// The bool reports the outcome to the execution context.
-        /// </summary>
-        bool Execute();
-    }
-    #endregion IIDOCommand interface
 }

@@ -552,7 +552,7 @@ namespace Dorsatix.IDO.DataAccess
 				if (propertyDef == null)
 					MGException.Throw("Property {0} not found on {1} IDO.", propertyName, currentIDODef.Name);
 
-				if (propertyDef.Implementation == PropertyImpl.Database)
+				if (propertyDef.Implementation == PropertyImpl.Bound)
 				{
 					Table tableDef = currentIDODef.Tables[propertyDef.TableAlias];
 					if (tableDef == null)
@@ -606,7 +606,7 @@ namespace Dorsatix.IDO.DataAccess
 			else
 				joinClause = tableDef.JoinClause.Trim();
 
-			sb.AppendFormat("\n{0} JOIN [{1}] AS [{2}] ON {3}", (tableDef.JoinType == TableJoin.InnerJoin) ? "INNER" : "LEFT OUTER", 
+			sb.AppendFormat("\n{0} JOIN [{1}] AS [{2}] ON {3}", (tableDef.JoinType == TableJoinType.Inner) ? "INNER" : "LEFT OUTER", 
 				tableDef.Name, tableDef.Alias, joinClause);
 		}
 
@@ -653,7 +653,7 @@ namespace Dorsatix.IDO.DataAccess
 				if (propertyDef == null)
 					MGException.Throw("The {1} IDO does not contain a property named {0}.", propertyList[i], currentIDODef.Name);
 
-				if (propertyDef.Implementation == PropertyImpl.Database)
+				if (propertyDef.Implementation == PropertyImpl.Bound)
 				{
 					propertyClause = propertyDef.FormatQualifiedColumnName();
 					queryInfo.AddTableReference(propertyDef.TableAlias);
@@ -710,7 +710,7 @@ namespace Dorsatix.IDO.DataAccess
 					Property prop = idoDef.Properties[match.Value];
 					if (prop != null)
 					{
-						if (prop.Implementation == PropertyImpl.Database)
+						if (prop.Implementation == PropertyImpl.Bound)
 						{
 							// publish the column to the RequestInfo and use the qualified name
 							expressionText = prop.FormatQualifiedColumnName();

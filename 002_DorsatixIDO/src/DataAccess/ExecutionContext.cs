@@ -20,7 +20,7 @@ namespace Dorsatix.IDO.DataAccess
 			IExecutionContext newContext;
 			// Any unlisted context type falls through to running inside whatever transaction is
 			// already ambient.
-			if (contextType == ExecutionContextType.Transactional)
+			if (contextType == ExecutionContextType.TransactionRequired)
 				newContext = new TransactionScopeContext(TransactionScopeOption.Required, isolationLevel);
 			else if (contextType == ExecutionContextType.NewTransactionRequired)
 				newContext = new TransactionScopeContext(TransactionScopeOption.RequiresNew, isolationLevel);

@@ -16,7 +16,7 @@ namespace Dorsatix.IDO.DataAccess
 			public object Instance;
 		}
 		Dorsatix.IDO.IIDOExtensionClassContext context = null;
-		private Dictionary<string, ExtensionClassInstance> extensionClassMap = new Dictionary<string, ExtensionClassInstance>();
+		private Dictionary<string, ExtensionClassInstance> extensionClassMap = new Dictionary<string, ExtensionClassInstance>(StringComparer.OrdinalIgnoreCase);
 		public ExtensionClassManager(ExtensionClassInfo[] extClassInfos)
 		{
 			for (int i = 0; i < extClassInfos.Length; i++)
@@ -25,7 +25,8 @@ namespace Dorsatix.IDO.DataAccess
 				eci.ClassInfo = extClassInfos[i];
 				eci.Instance = null;
 
-				// Keyed by IDO name; two infos with the same IDO name throw from Dictionary.Add.
+				// Keyed by IDO name without case, as methods look it up by their owner's name; two infos
+				// with the same IDO name throw from Dictionary.Add.
 				extensionClassMap.Add(extClassInfos[i].IDOName, eci);
 			}
 		}

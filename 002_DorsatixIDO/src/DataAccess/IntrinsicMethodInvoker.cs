@@ -1,4 +1,5 @@
 using Dorsatix.IDO.Metadata;
+using Dorsatix.IDO.Protocol;
 using Dorsatix.Core.Common;
 using System.Data.SqlClient;
 using System.Data;

@@ -238,7 +238,7 @@ namespace Dorsatix.IDO.DataAccess {
 
             // The column, table and action are joined into one argument string for the NULL_COLUMN
             // message.
-            messageText = GetErrorMessage("NULL_COLUMN", AppMessageType.DatabaseConstraintViolation,
+            messageText = GetErrorMessage("NULL_COLUMN", AppMessageType.ConstraintViolation,
                   columnName, tableName, updateAction);
           }
         }

@@ -120,7 +120,7 @@ namespace Dorsatix.IDO.Metadata
                             // Reflection-only loads are not cached. The first attempt probes by
                             // name, and a FileNotFoundException falls back to the image stored in
                             // the database.
-                            assembly = Assembly.ReflectionOnlyLoad(assemblyName);
+                            assembly = ReflectionOnly.Load(assemblyName);
                         }
                         catch (FileNotFoundException)
                         {
@@ -130,7 +130,7 @@ namespace Dorsatix.IDO.Metadata
                             this.QueryAssemblyImage(assemblyName, developmentFlag, out assemblyImage, out debugSymbols);
                             if (assemblyImage != null)
                             {
-                                assembly = Assembly.ReflectionOnlyLoad(assemblyImage);
+                                assembly = ReflectionOnly.Load(assemblyImage);
                             }
                         }
                     }

@@ -10,7 +10,7 @@ namespace Dorsatix.IDO.Metadata {
 /// Describes a table as a data object built from column schema alone: no methods, no filters, and
 /// only the base table plus the user defined fields table.
 /// </summary>
-internal class DynamicIDODefinition : IIDOMetadataInternal
+internal class DynamicIDODefinition : IIDOMetadataInternal, ITableCollection, IPropertyCollection, IMethodCollection, IFilterCollection
 {
 	public DynamicIDODefinition(string idoName, string tableName, ColumnSchemaInfoMap schemaInfo)
 	{

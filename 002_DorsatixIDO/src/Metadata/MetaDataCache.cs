@@ -92,7 +92,7 @@ namespace Dorsatix.IDO.Metadata {
           string defaultValue = null;
 
           // get the default value for the property -- only applicable to tbl props
-          if (prop.Implementation == PropertyImplementation.TableType) {
+          if (prop.Implementation == PropertyImpl.Bound) {
             Table propTable = idoDef.Tables[prop.TableAlias];
             string propColumn = prop.ColumnName;
 

@@ -91,7 +91,7 @@ namespace Dorsatix.IDO.Metadata
         }
 
         internal Method(string methodName, string storedProcName)
-            : this(methodName, null)
+            : this(methodName, (MetaDataCacheObject)null)
         {
             this.storedProcedure = storedProcName;
         }

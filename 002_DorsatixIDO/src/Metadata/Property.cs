@@ -160,12 +160,12 @@ namespace Dorsatix.IDO.Metadata
         public bool IsRowID
         {
             // The comparison is case-sensitive, while IsLockProperty ignores case.
-            get { return (Implementation == PropertyImpl.Table && ColumnName == "RowPointer"); }
+            get { return (Implementation == PropertyImpl.Bound && ColumnName == "RowPointer"); }
         }
 
         public bool IsRecordDate
         {
-            get { return (Implementation == PropertyImpl.Table && ColumnName == "RecordDate"); }
+            get { return (Implementation == PropertyImpl.Bound && ColumnName == "RecordDate"); }
         }
 
         /// <summary>
@@ -174,14 +174,14 @@ namespace Dorsatix.IDO.Metadata
         /// </summary>
         public bool IsLockProperty(string tableAlias)
         {
-            return ((Implementation == PropertyImpl.Table) &&
+            return ((Implementation == PropertyImpl.Bound) &&
                     (TableAlias == tableAlias) &&
                     (Regex.IsMatch(ColumnName, "(^RowPointer$)|(^RecordDate$)", RegexOptions.IgnoreCase)));
         }
 
         public bool IsBoundTo(string tableAlias)
         {
-            return ((Implementation == PropertyImpl.Table) && (TableAlias == tableAlias));
+            return ((Implementation == PropertyImpl.Bound) && (TableAlias == tableAlias));
         }
 
         public virtual bool IsItemID
@@ -245,7 +245,7 @@ namespace Dorsatix.IDO.Metadata
         {
             string qualifiedName = string.Empty;
 
-            if (Implementation == PropertyImpl.Table)
+            if (Implementation == PropertyImpl.Bound)
             {
                 qualifiedName = string.Format("[{0}].[{1}]", tableAliasOverride, ColumnName);
             }

@@ -19,10 +19,10 @@ namespace Dorsatix.IDO.Protocol
 
         public static PayloadBase FromXml(string xml)
         {
-            return FromElement(XElement.Parse(xml, LoadOptions.PreserveWhitespace));
+            return ParseElement(XElement.Parse(xml, LoadOptions.PreserveWhitespace));
         }
 
-        internal static PayloadBase FromElement(XElement e)
+        internal static PayloadBase ParseElement(XElement e)
         {
             switch (e.Name.LocalName)
             {
@@ -92,7 +92,7 @@ namespace Dorsatix.IDO.Protocol
                 payloadElement = child;
                 break;
             }
-            IDORequest request = new IDORequest(type, payloadElement == null ? null : PayloadBase.FromElement(payloadElement));
+            IDORequest request = new IDORequest(type, payloadElement == null ? null : PayloadBase.ParseElement(payloadElement));
             request.InitiatorType = (string)e.Attribute("InitiatorType");
             request.InitiatorName = (string)e.Attribute("InitiatorName");
             request.SourceName = (string)e.Attribute("SourceName");

@@ -75,12 +75,12 @@ namespace Dorsatix.IDO.Protocol
         }
 
         /// <summary>
-        /// Whether the return value is an error result code (5 and above).
+        /// Whether the return value is an error result code.
         /// </summary>
         public bool IsReturnValueStdError()
         {
             int value;
-            return HasIntegerReturnValue(out value) && value >= 5;
+            return HasIntegerReturnValue(out value) && MethodResultCode.Failed(value);
         }
 
         internal override XElement ToElement()

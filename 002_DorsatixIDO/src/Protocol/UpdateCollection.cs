@@ -311,7 +311,7 @@ namespace Dorsatix.IDO.Protocol
                     item.transientAttributes[(string)a.Attribute("Name")] = (string)a.Attribute("Value");
             XElement nested = e.Element("NestedUpdates");
             if (nested != null)
-                item.nestedUpdates.AddRange(nested.Elements().Select(PayloadBase.FromElement));
+                item.nestedUpdates.AddRange(nested.Elements().Select(PayloadBase.ParseElement));
             return item;
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Threading;
 
 namespace Dorsatix.Core.Common
 {
@@ -23,7 +22,8 @@ namespace Dorsatix.Core.Common
     }
 
     /// <summary>
-    /// Handle on a cached item; the item stays locked against reloads until the handle is disposed.
+    /// Handle on a cached item; the item it holds stays the same while the handle is used, even
+    /// when the cache reloads the entry.
     /// </summary>
     public interface ICacheLock<T> : IDisposable
     {
@@ -31,15 +31,15 @@ namespace Dorsatix.Core.Common
     }
 
     /// <summary>
-    /// Expiring cache: an item is loaded on a miss or once it is older than the timeout. Readers
-    /// hold a shared lock through their handle, so an item is not replaced while it is in use.
+    /// Expiring cache: an item is loaded on a miss or once it is older than the timeout. Loads run
+    /// one at a time; a load may itself read the cache.
     /// </summary>
     public abstract class ManagedCache<TKey, TValue> : IDisposable
     {
         private readonly string cacheID;
         private readonly TimeSpan timeout;
         private readonly Dictionary<TKey, Entry> entries = new Dictionary<TKey, Entry>();
-        private readonly ReaderWriterLockSlim cacheLock = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
+        private readonly object sync = new object();
         private bool disposed;
 
         protected ManagedCache(string cacheID, TimeSpan timeout)
@@ -64,48 +64,27 @@ namespace Dorsatix.Core.Common
         {
             get
             {
-                if (disposed)
-                    throw new ObjectDisposedException(cacheID);
-
-                cacheLock.EnterUpgradeableReadLock();
-                try
+                lock (sync)
                 {
+                    if (disposed)
+                        throw new ObjectDisposedException(cacheID);
                     Entry entry;
                     if (!entries.TryGetValue(key, out entry) || DateTime.UtcNow - entry.Loaded > timeout)
                     {
-                        cacheLock.EnterWriteLock();
-                        try
-                        {
-                            entry = new Entry(LoadItem(key), DateTime.UtcNow);
-                            entries[key] = entry;
-                        }
-                        finally
-                        {
-                            cacheLock.ExitWriteLock();
-                        }
+                        entry = new Entry(LoadItem(key), DateTime.UtcNow);
+                        entries[key] = entry;
                     }
-
-                    cacheLock.EnterReadLock();
-                    return new CacheLock(cacheLock, entry.Value);
-                }
-                finally
-                {
-                    cacheLock.ExitUpgradeableReadLock();
+                    return new CacheLock(entry.Value);
                 }
             }
         }
 
         public void Dispose()
         {
-            cacheLock.EnterWriteLock();
-            try
+            lock (sync)
             {
                 entries.Clear();
                 disposed = true;
-            }
-            finally
-            {
-                cacheLock.ExitWriteLock();
             }
         }
 
@@ -123,12 +102,10 @@ namespace Dorsatix.Core.Common
 
         private sealed class CacheLock : ICacheLock<TValue>
         {
-            private ReaderWriterLockSlim heldLock;
             private readonly TValue value;
 
-            public CacheLock(ReaderWriterLockSlim heldLock, TValue value)
+            public CacheLock(TValue value)
             {
-                this.heldLock = heldLock;
                 this.value = value;
             }
 
@@ -139,11 +116,6 @@ namespace Dorsatix.Core.Common
 
             public void Dispose()
             {
-                if (heldLock != null)
-                {
-                    heldLock.ExitReadLock();
-                    heldLock = null;
-                }
             }
         }
     }

@@ -1,6 +1,5 @@
 // Namespaces the files name in a using directive and that hold nothing of their own.
 namespace Dorsatix.Core.V2 { }
-namespace Dorsatix.Core.Framework { }
 namespace Dorsatix.Core.Common.Utility { }
 namespace Dorsatix.Core.Common.Cache { }
 namespace Dorsatix.Core.Common.DataAccess { }
