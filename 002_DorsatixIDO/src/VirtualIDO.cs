@@ -56,7 +56,7 @@ namespace Dorsatix.IDO
 
             }
 
-            if (AnyHandlersForFrameworkEvent("IdoOnLoadCollection"))
+            if (!requestData.FrameworkEventsSuppressed && AnyHandlersForFrameworkEvent("IdoOnLoadCollection"))
             {
                 FireFrameworkEvent(db.Connection, "IdoOnLoadCollection", new EventSystemLoadCollectionContext(this, requestData));
             }
@@ -75,7 +75,7 @@ namespace Dorsatix.IDO
                 
             }
 
-            if (AnyHandlersForFrameworkEvent("IdoPostLoadCollection"))
+            if (!requestData.FrameworkEventsSuppressed && AnyHandlersForFrameworkEvent("IdoPostLoadCollection"))
             {
                 FireFrameworkEvent(db.Connection, "IdoPostLoadCollection", new EventSystemLoadCollectionContext(this, requestData, responseData));
             }
