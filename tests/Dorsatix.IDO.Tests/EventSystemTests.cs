@@ -111,7 +111,7 @@ namespace Dorsatix.IDO.Tests
                     db.Connection, "IdoOnItemUpdate", "approver", IDORuntime.ConfigurationName, IDORuntime.Context.SessionID);
             }
             Assert.Equal("IdoOnItemUpdate|Orders|Form.OrderForm|A0000000-0000-0000-0000-000000000003|approver",
-                runtime.Scalar("SELECT EventName || '|' || IDOName || '|' || Initiator || '|' || RowPointer || '|' || UserName FROM SuspendedEvents"));
+                runtime.Scalar("SELECT EventName || '|' || IDOName || '|' || Initiator || '|' || RowPointer || '|' || UserName FROM SuspendedEvents WHERE UserName = 'approver'"));
         }
 
         [Fact]

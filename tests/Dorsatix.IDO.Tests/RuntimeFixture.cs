@@ -81,28 +81,34 @@ namespace Dorsatix.IDO.Tests
         /// </summary>
         public void Sql(string sql)
         {
-            using (var con = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Database))
+            using (var con = Open())
+            using (var cmd = con.CreateCommand())
             {
-                con.Open();
-                using (var cmd = con.CreateCommand())
-                {
-                    cmd.CommandText = "PRAGMA busy_timeout=30000; " + sql;
-                    cmd.ExecuteNonQuery();
-                }
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
             }
         }
 
         public object Scalar(string sql)
         {
-            using (var con = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Database))
+            using (var con = Open())
+            using (var cmd = con.CreateCommand())
             {
-                con.Open();
-                using (var cmd = con.CreateCommand())
-                {
-                    cmd.CommandText = sql;
-                    return cmd.ExecuteScalar();
-                }
+                cmd.CommandText = sql;
+                return cmd.ExecuteScalar();
             }
+        }
+
+        /// <summary>
+        /// A plain connection to the database, with the functions that its defaults and triggers call.
+        /// </summary>
+        private Microsoft.Data.Sqlite.SqliteConnection Open()
+        {
+            var con = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + Database + ";Default Timeout=30");
+            con.Open();
+            con.CreateFunction("getdate", () => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff"), false);
+            con.CreateFunction("newid", () => Guid.NewGuid().ToString("D").ToUpperInvariant(), false);
+            return con;
         }
     }
 

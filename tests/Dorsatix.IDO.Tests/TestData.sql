@@ -100,3 +100,12 @@ INSERT INTO StandInRoutines VALUES ('OrdersCalcTotalSp', 'P', '@OrderNum int, @T
     CASE WHEN EXISTS (SELECT 1 FROM Orders WHERE OrderNum = @OrderNum) THEN NULL ELSE ''Order '' || @OrderNum || '' does not exist.'' END AS Infobar');
 INSERT INTO StandInRoutines VALUES ('OrdersLoadOpenSp', 'P', '@Customer nvarchar(30) = NULL', NULL,
  'SELECT OrderNum, Customer FROM Orders WHERE Status = ''Open'' AND Customer = IFNULL(@Customer, Customer) ORDER BY OrderNum');
+
+-- Saves: a custom save method that checks the quantity, and the message of the unique reference.
+INSERT INTO ido_Methods (CollectionName, MethodName, StoredProcName, MethodType, TxnFlag) VALUES
+ ('Orders', 'CheckQty', 'OrdersCheckQtySp', 0, 0);
+INSERT INTO StandInRoutines VALUES ('OrdersCheckQtySp', 'P', '@OrderNum int, @Qty decimal(18,4), @Infobar nvarchar(2800) OUTPUT', NULL,
+ 'SELECT CASE WHEN @Qty > 1000 THEN 16 ELSE 0 END AS RETURN_VALUE,
+    CASE WHEN @Qty > 1000 THEN ''Quantity '' || CAST(@Qty AS int) || '' is over the limit.'' END AS Infobar');
+INSERT INTO ObjectErrorMessages (ObjectName, MessageType, MessageText) VALUES
+ ('UQ_Orders_Reference', 17, 'Another order has this reference.');
