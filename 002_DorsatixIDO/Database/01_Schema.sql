@@ -254,3 +254,12 @@ CREATE TABLE UserDefinedFields (
 CREATE TRIGGER UserDefinedFields_RecordDate AFTER UPDATE ON UserDefinedFields
   WHEN NEW.RecordDate = OLD.RecordDate
   BEGIN UPDATE UserDefinedFields SET RecordDate = getdate() WHERE rowid = NEW.rowid; END;
+
+-- Notes kept about a class of records, named by its primary base table.
+CREATE TABLE ClassNotes (
+  TableName nvarchar(128) COLLATE NOCASE NOT NULL,
+  NoteSeq int NOT NULL,
+  NoteText nvarchar(2000) COLLATE NOCASE,
+  RecordDate datetime NOT NULL DEFAULT (getdate()),
+  RowPointer uniqueidentifier COLLATE NOCASE NOT NULL DEFAULT (newid()),
+  CONSTRAINT PK_ClassNotes PRIMARY KEY (TableName, NoteSeq));

@@ -110,3 +110,7 @@ INSERT INTO StandInRoutines VALUES ('UETIDOProperties', 'TF', '@table nvarchar(1
 INSERT INTO StandInRoutines VALUES ('UserNameSp', 'FN', NULL, 'nvarchar(80)',
  'SELECT IFNULL((SELECT c.UserName FROM ConnectionInformation c JOIN SessionContextNames s ON s.SessionID = c.ConnectionID
     WHERE s.ProcessID = @@SPID), suser_sname())');
+
+-- 1 when the class of records stored in the table has notes, else 0.
+INSERT INTO StandInRoutines VALUES ('GetClassNotesFlagSp', 'P', '@TableName nvarchar(128), @NotesFlag tinyint OUTPUT', NULL,
+ 'SELECT CASE WHEN EXISTS (SELECT 1 FROM ClassNotes WHERE TableName = @TableName) THEN 1 ELSE 0 END AS NotesFlag');

@@ -1,5 +1,5 @@
 -- Data the IDO runtime refers to by value: process defaults, messages, and the metadata of its
--- own IDO UserDefinedFields.
+-- own IDOs UserDefinedFields and ClassNotes.
 
 INSERT INTO SystemProcessDefaults (DefaultType, DefaultValue) VALUES (30, 'COMMITTED');
 
@@ -70,3 +70,17 @@ INSERT INTO ido_Properties (CollectionName, PropertyName, ColumnName, ColumnTabl
  ('UserDefinedFields', 'UDFNUM6', 'UDFNUM6', 'udf', NULL, 'Float', NULL, 0),
  ('UserDefinedFields', 'RecordDate', 'RecordDate', 'udf', NULL, 'Date', NULL, 1),
  ('UserDefinedFields', 'RowPointer', 'RowPointer', 'udf', NULL, 'GUID', NULL, 1);
+
+-- IDO ClassNotes holds the notes of a class of records; GetPropertyInfo asks its GetClassNotesFlag.
+INSERT INTO ido_Collections (CollectionName, ServerName, CollectionDesc) VALUES
+ ('ClassNotes', 'Core', 'Notes about a class of records');
+INSERT INTO ido_Tables (CollectionName, TableName, TableAlias, TableType) VALUES
+ ('ClassNotes', 'ClassNotes', 'cn', 3);
+INSERT INTO ido_Properties (CollectionName, PropertyName, ColumnName, ColumnTableAlias, KeySequence, DataType, DataLength, IsReadOnly) VALUES
+ ('ClassNotes', 'TableName', 'TableName', 'cn', 1, 'String', 128, 0),
+ ('ClassNotes', 'NoteSeq', 'NoteSeq', 'cn', 2, 'Long Integer', NULL, 0),
+ ('ClassNotes', 'NoteText', 'NoteText', 'cn', NULL, 'String', 2000, 0),
+ ('ClassNotes', 'RecordDate', 'RecordDate', 'cn', NULL, 'Date', NULL, 1),
+ ('ClassNotes', 'RowPointer', 'RowPointer', 'cn', NULL, 'GUID', NULL, 1);
+INSERT INTO ido_Methods (CollectionName, MethodName, StoredProcName, MethodType, TxnFlag) VALUES
+ ('ClassNotes', 'GetClassNotesFlag', 'GetClassNotesFlagSp', 0, 0);

@@ -69,10 +69,10 @@ IF @@ROWCOUNT = 0
             // it must be set before any of them run.
             this.lockedBy = lockedBy;
 
-            if (asmMetadata == null)
+            if (asmMetadata == null || asmMetadata.Name.Length == 0)
             {
                 string msg = string.Format("{0} is not a valid IDO extension class assembly.  IDOExtensionClassAssembly attribute not found.",
-                     assemblyPath);
+                     asmMetadata == null ? assemblyPath : asmMetadata.AssemblyName.Name);
                 throw new ApplicationException(msg);
             }
 

@@ -109,3 +109,18 @@ INSERT INTO StandInRoutines VALUES ('OrdersCheckQtySp', 'P', '@OrderNum int, @Qt
     CASE WHEN @Qty > 1000 THEN ''Quantity '' || CAST(@Qty AS int) || '' is over the limit.'' END AS Infobar');
 INSERT INTO ObjectErrorMessages (ObjectName, MessageType, MessageText) VALUES
  ('UQ_Orders_Reference', 17, 'Another order has this reference.');
+
+-- Invokes: Approve writes before its result code says whether the order may be approved; the
+-- extension class of Orders (tests/OrdersExtension), entered as a production install has it.
+INSERT INTO StandInRoutines VALUES ('OrdersApproveSp', 'P', '@OrderNum int, @Infobar nvarchar(2800) OUTPUT', NULL,
+ 'UPDATE Orders SET Status = ''Approved'' WHERE OrderNum = @OrderNum;
+  SELECT CASE WHEN Qty > 100 THEN 16 ELSE 0 END AS RETURN_VALUE,
+    CASE WHEN Qty > 100 THEN ''Orders over 100 need an approver.'' END AS Infobar FROM Orders WHERE OrderNum = @OrderNum');
+UPDATE ido_Collections SET CustomAssemblyName = 'OrdersExtension', ExtClassNamespace = 'OrdersExtension', ExtClassName = 'OrdersExtension'
+  WHERE CollectionName = 'Orders';
+INSERT INTO ido_Methods (CollectionName, MethodName, MethodType, TxnFlag) VALUES
+ ('Orders', 'ScaleQty', 2, 0),
+ ('Orders', 'LoadLarge', 3, 0);
+INSERT INTO ido_MethodResultSets (CollectionName, MethodName, PropertyName, Sequence) VALUES
+ ('Orders', 'LoadLarge', 'OrderNum', 1),
+ ('Orders', 'LoadLarge', 'Customer', 2);
