@@ -6,12 +6,15 @@ using System.IO.Ports;
 using Microsoft.VisualBasic;
 using Dorsatix.IDO;
 
+[assembly: IDOExtensionClassAssembly("Talverix")]
+
 namespace Talverix
 {
     /// <summary>
     /// IDO extension class exposing the job lookup, file writers, transfer batch runner and stencil
     /// printer output as callable methods.
     /// </summary>
+    [IDOExtensionClass("TalverixJobs")]
     public class Talverix : Dorsatix.IDO.ExtensionClassBase
     {
 
@@ -31,6 +34,7 @@ namespace Talverix
         /// <summary>
         /// Extension method write result of PreShearo query to text file
         /// </summary>
+        [IDOMethod]
         public int WriteResultToTextFile(string strFilePath, string Job, int RetreadLevel, ref string SerialNumber, ref string PartNumber, ref string TyreSize, ref string FullorPart, ref string Comment)
         {
             // The method always returns 0; success or failure is reported only through Comment.
@@ -174,6 +178,7 @@ namespace Talverix
         /// <summary>
         /// Extension method to run batch file for copying PreShearo textfile to Stencil
         /// </summary>
+        [IDOMethod]
         public int RunTransferBatchFile()
         {
             // Fixed batch path; a missing file returns -1 without starting anything.
@@ -212,6 +217,7 @@ namespace Talverix
         /// <summary>
         /// Extension method to write stencil result to text file
         /// </summary>
+        [IDOMethod]
         public int WriteStencilToTextFile(string strFilePath, string Job, int Suffix)
         {
             // Always returns 0; errors are caught into strAltText, which is not returned, so a
@@ -333,6 +339,7 @@ namespace Talverix
         /// <summary>
         /// Extension method to write stencil result to a Stencil Printer via COM Port
         /// </summary>
+        [IDOMethod]
         public int WriteStencilToCOMPort(string strCOMPortName, string Job, int Suffix, ref string Content)
         {
             int WriteStencilToCOMPortRetVal = 0;
@@ -486,6 +493,7 @@ namespace Talverix
         /// <summary>
         /// Extension method to write stencil content to .txt file (for archive purpose)
         /// </summary>
+        [IDOMethod]
         public int WriteStencilContentToTextFile(string strFilePAth, string strContentText)
         {
             FileStream CreatedFile;
