@@ -85,13 +85,19 @@ namespace Dorsatix.IDO.Tests
         }
 
         [Fact]
-        public void StencilFilesHoldTheSevenLinesAndTheGivenContent()
+        public void WriteStencilToTextFileWritesTheSevenLines()
         {
             string file = Path.Combine(runtime.Folder, "stencil.txt");
             Assert.Equal("0", Invoke("WriteStencilToTextFile", file, "J100", 0).ReturnValue);
             Assert.Equal(new[] { "ROAD HAULAGE", "P-315 18PR", "SN123", "XZA R2 " + DateTime.Now.ToString("dd/MM") + "  04", "156/150L", "16MM L", "ECE  R109" },
                 File.ReadAllLines(file));
+        }
 
+        [Fact]
+        public void WriteStencilContentToTextFileReplacesTheFile()
+        {
+            string file = Path.Combine(runtime.Folder, "content.txt");
+            File.WriteAllText(file, "old content");
             Assert.Equal("0", Invoke("WriteStencilContentToTextFile", file, "line\r").ReturnValue);
             Assert.Equal("line\r", File.ReadAllText(file));
         }
@@ -109,7 +115,7 @@ namespace Dorsatix.IDO.Tests
             {
                 try
                 {
-                    while (!File.Exists(printer) || !File.Exists(reader))
+                    for (int i = 0; i < 100 && !(File.Exists(printer) && File.Exists(reader)); i++)
                         Thread.Sleep(50);
                     using (FileStream read = new FileStream(reader, FileMode.Open, FileAccess.Read))
                     {
