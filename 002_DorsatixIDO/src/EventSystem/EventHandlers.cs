@@ -77,12 +77,6 @@ namespace Dorsatix.EventSystem
     {
         private static readonly Regex parmName = new Regex(@"^Parm(\d+)$", RegexOptions.IgnoreCase);
 
-        private sealed class Handler
-        {
-            public string Procedure;
-            public bool Suspends;
-        }
-
         public static void GetIDOEventsWithHandlers(SqlConnection con, string idoName, string initiator,
             out List<string> eventsWithHandlers, out List<string> eventsWithSuspendingHandlers)
         {
@@ -201,9 +195,9 @@ namespace Dorsatix.EventSystem
                         parameterSet[reader.GetString(0)] = reader.GetValue(1);
             }
 
-            foreach (Handler handler in FindHandlers(con, eventName, null, initiator, false))
+            foreach (string procedure in FindHandlers(con, eventName, null, initiator, false))
             {
-                using (SqlCommand cmd = DorsatixConfigCache.CreateCommand(con, handler.Procedure))
+                using (SqlCommand cmd = DorsatixConfigCache.CreateCommand(con, procedure))
                 {
                     foreach (SqlParameter p in cmd.Parameters)
                     {
@@ -244,12 +238,15 @@ namespace Dorsatix.EventSystem
             return true;
         }
 
-        private static List<Handler> FindHandlers(SqlConnection con, string eventName, string idoName, string initiator, bool suspending)
+        /// <summary>
+        /// The procedures of the event's suspending or other handlers, in sequence.
+        /// </summary>
+        private static List<string> FindHandlers(SqlConnection con, string eventName, string idoName, string initiator, bool suspending)
         {
-            List<Handler> handlers = new List<Handler>();
+            List<string> handlers = new List<string>();
             using (SqlCommand cmd = con.CreateCommand())
             {
-                cmd.CommandText = "SELECT ProcedureName, Suspends FROM EventHandlers WHERE EventName = @event " +
+                cmd.CommandText = "SELECT ProcedureName FROM EventHandlers WHERE EventName = @event " +
                     (idoName == null ? "AND IDOName IS NULL " : "AND IDOName = @ido ") +
                     "AND (Initiator IS NULL OR Initiator = @initiator) AND Suspends = @suspends ORDER BY Sequence";
                 cmd.Parameters.AddWithValue("@event", eventName);
@@ -258,7 +255,7 @@ namespace Dorsatix.EventSystem
                 cmd.Parameters.AddWithValue("@suspends", suspending ? 1 : 0);
                 using (SqlDataReader reader = cmd.ExecuteReader())
                     while (reader.Read())
-                        handlers.Add(new Handler { Procedure = reader.GetString(0), Suspends = reader.GetByte(1) != 0 });
+                        handlers.Add(reader.GetString(0));
             }
             return handlers;
         }
@@ -267,20 +264,20 @@ namespace Dorsatix.EventSystem
         /// Runs handler procedures in sequence. For rows of a loaded collection, a handler whose
         /// parameters name properties runs once per row, on that row.
         /// </summary>
-        private static bool Fire(List<Handler> handlers, IFrameworkEventContext context, SqlConnection con,
+        private static bool Fire(List<string> handlers, IFrameworkEventContext context, SqlConnection con,
             string eventName, string userName, string configName, Guid sessionID, ref string errorMessage)
         {
             List<string> properties = (context.PropertyNames ?? string.Empty).Split(',').Select(p => p.Trim()).Where(p => p.Length > 0).ToList();
-            foreach (Handler handler in handlers)
+            foreach (string procedure in handlers)
             {
                 SqlCommand cmd;
                 try
                 {
-                    cmd = DorsatixConfigCache.CreateCommand(con, handler.Procedure);
+                    cmd = DorsatixConfigCache.CreateCommand(con, procedure);
                 }
                 catch (InvalidOperationException ex)
                 {
-                    errorMessage = string.Format("Event handler {0} of {1}: {2}", handler.Procedure, eventName, ex.Message);
+                    errorMessage = string.Format("Event handler {0} of {1}: {2}", procedure, eventName, ex.Message);
                     return false;
                 }
 
@@ -304,7 +301,7 @@ namespace Dorsatix.EventSystem
 
                         if (MethodResultCode.Failed(EventActions.SpReturnValue(cmd)))
                         {
-                            errorMessage = Infobar(cmd) ?? string.Format("Event handler {0} failed the {1} event.", handler.Procedure, eventName);
+                            errorMessage = Infobar(cmd) ?? string.Format("Event handler {0} failed the {1} event.", procedure, eventName);
                             return false;
                         }
                         WriteBack(context, cmd, sent, properties, row);
