@@ -26,17 +26,6 @@ namespace Dorsatix.IDO.Tests
             }
         }
 
-        /// <summary>
-        /// An item whose properties are modified, but for the key OrderNum of an update.
-        /// </summary>
-        private static IDOUpdateItem Item(UpdateAction action, params object[] nameValues)
-        {
-            IDOUpdateItem item = new IDOUpdateItem(action, null, 1);
-            for (int i = 0; i < nameValues.Length; i += 2)
-                item.Properties.Add((string)nameValues[i], nameValues[i + 1], action == UpdateAction.Insert || (string)nameValues[i] != "OrderNum");
-            return item;
-        }
-
         [Fact]
         public void HandlersAreFoundForTheIDOAndTheInitiator()
         {
@@ -79,12 +68,12 @@ namespace Dorsatix.IDO.Tests
                 using (IVirtualIDO ido = runtime.CreateIDO("Orders"))
                 {
                     UpdateCollectionRequestData insert = new UpdateCollectionRequestData("Orders");
-                    insert.Items.Add(Item(UpdateAction.Insert, "OrderNum", 100, "Customer", "Zeta", "Qty", 1, "Status", "Open"));
+                    insert.Items.Add(RuntimeFixture.Item(UpdateAction.Insert, 1, "OrderNum", 100, "Customer", "Zeta", "Qty", 1, "Status", "Open"));
                     ido.UpdateCollection(insert);
                     Assert.Equal("New Zet", runtime.Scalar("SELECT Status FROM Orders WHERE OrderNum = 100"));
 
                     UpdateCollectionRequestData update = new UpdateCollectionRequestData("Orders");
-                    update.Items.Add(Item(UpdateAction.Update, "OrderNum", 100, "Qty", 0));
+                    update.Items.Add(RuntimeFixture.Item(UpdateAction.Update, 1, "OrderNum", 100, "Qty", 0));
                     Exception ex = Assert.ThrowsAny<Exception>(() => ido.UpdateCollection(update));
                     Assert.Equal("Quantity must be positive.", MGException.ExtractMessages(ex));
                     Assert.Equal(1m, Convert.ToDecimal(runtime.Scalar("SELECT Qty FROM Orders WHERE OrderNum = 100")));
@@ -105,7 +94,7 @@ namespace Dorsatix.IDO.Tests
             using (AppDB db = IDORuntime.Context.CreateAppDB())
             {
                 UpdateCollectionRequestData request = new UpdateCollectionRequestData("Orders");
-                IDOUpdateItem item = Item(UpdateAction.Update, "OrderNum", 3, "Qty", 99);
+                IDOUpdateItem item = RuntimeFixture.Item(UpdateAction.Update, 1, "OrderNum", 3, "Qty", 99);
                 request.Items.Add(item);
                 EventHandlers.SuspendFrameworkEvent(EventSystemContext.Instance, new EventSystemItemSaveContext(ido, request, item),
                     db.Connection, "IdoOnItemUpdate", "approver", IDORuntime.ConfigurationName, IDORuntime.Context.SessionID);

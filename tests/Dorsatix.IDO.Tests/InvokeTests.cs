@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using Dorsatix.Core.Common;
 using Dorsatix.IDO.Protocol;
 using Xunit;
@@ -16,41 +15,24 @@ namespace Dorsatix.IDO.Tests
             this.runtime = runtime;
         }
 
-        private static byte[] Image(string assembly)
-        {
-            return File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, assembly + ".dll"));
-        }
-
         /// <summary>
         /// Imports the test extension assembly as the host's --import does, then lets the runtime see it.
         /// </summary>
         private static void Import(string lockedBy)
         {
-            IDORuntime.ImportExtensionClassAssembly(RuntimeFixture.ConfigName, lockedBy, Image("OrdersExtension"), null);
+            IDORuntime.ImportExtensionClassAssembly(RuntimeFixture.ConfigName, lockedBy, RuntimeFixture.Image("OrdersExtension"), null);
             IDORuntime.DiscardMetadataCache();
-        }
-
-        private InvokeResponseData Invoke(string ido, string method, params object[] parameters)
-        {
-            InvokeRequestData request = new InvokeRequestData();
-            request.IDOName = ido;
-            request.MethodName = method;
-            foreach (object parameter in parameters)
-                request.Parameters.Add(parameter);
-            using (runtime.Enter())
-            using (IVirtualIDO vido = runtime.CreateIDO(ido))
-                return vido.Invoke(request);
         }
 
         [Fact]
         public void StoredProcedureMethodReturnsItsOutputsAndCode()
         {
-            InvokeResponseData response = Invoke("Orders", "CalcTotal", 2, IDONull.Value, IDONull.Value);
+            InvokeResponseData response = runtime.Invoke("Orders", "CalcTotal", 2, IDONull.Value, IDONull.Value);
             Assert.Equal("0", response.ReturnValue);
             Assert.Equal("40", response.Parameters[1].Value);
             Assert.True(response.Parameters[1].ByRef);
 
-            response = Invoke("Orders", "CalcTotal", 999, IDONull.Value, IDONull.Value);
+            response = runtime.Invoke("Orders", "CalcTotal", 999, IDONull.Value, IDONull.Value);
             Assert.Equal("16", response.ReturnValue);
             Assert.Equal("Order 999 does not exist.", response.Parameters[2].Value);
         }
@@ -59,7 +41,7 @@ namespace Dorsatix.IDO.Tests
         public void ExtensionClassMethodFromTheImportedAssemblyFillsItsByRefParameter()
         {
             Import(null);
-            InvokeResponseData response = Invoke("Orders", "ScaleQty", 2, "1.5", IDONull.Value);
+            InvokeResponseData response = runtime.Invoke("Orders", "ScaleQty", 2, "1.5", IDONull.Value);
             Assert.Equal("0", response.ReturnValue);
             Assert.Equal(30m, decimal.Parse(response.Parameters[2].Value));
             Assert.True(response.Parameters[2].ByRef);
@@ -68,15 +50,15 @@ namespace Dorsatix.IDO.Tests
         [Fact]
         public void DynamicSpIDOAndIntrinsicMethods()
         {
-            Assert.Equal("60", Invoke("SP!OrdersCalcTotalSp", "OrdersCalcTotalSp", 3, IDONull.Value, IDONull.Value).Parameters[1].Value);
-            Assert.Equal("5", Invoke("Orders", "SxGetAutoNumberMax", "OrderNum", "Customer = 'Ames'").ReturnValue);
+            Assert.Equal("60", runtime.Invoke("SP!OrdersCalcTotalSp", "OrdersCalcTotalSp", 3, IDONull.Value, IDONull.Value).Parameters[1].Value);
+            Assert.Equal("5", runtime.Invoke("Orders", "SxGetAutoNumberMax", "OrderNum", "Customer = 'Ames'").ReturnValue);
         }
 
         [Fact]
         public void FailingCodeRollsTheMethodsTransactionBack()
         {
             runtime.Sql("INSERT INTO Orders (OrderNum, Qty) VALUES (230, 500)");
-            InvokeResponseData response = Invoke("SpecialOrders", "Approve", 230, IDONull.Value);
+            InvokeResponseData response = runtime.Invoke("SpecialOrders", "Approve", 230, IDONull.Value);
             Assert.Equal("16", response.ReturnValue);
             Assert.Equal("Orders over 100 need an approver.", response.Parameters[1].Value);
             Assert.Equal("Open", runtime.Scalar("SELECT Status FROM Orders WHERE OrderNum = 230"));
@@ -113,20 +95,20 @@ namespace Dorsatix.IDO.Tests
         {
             Import(null);
             Assert.Equal("Wrong number of parameters in call to ScaleQty method.",
-                Assert.Throws<MGException>(() => Invoke("Orders", "ScaleQty", 2, "1.5")).Message);
+                Assert.Throws<MGException>(() => runtime.Invoke("Orders", "ScaleQty", 2, "1.5")).Message);
             Assert.Equal("Error calling ScaleQty method.  Unable to coerce parameter 0 [two] to data type Int32",
-                Assert.Throws<MGException>(() => Invoke("Orders", "ScaleQty", "two", "1.5", IDONull.Value)).Message);
+                Assert.Throws<MGException>(() => runtime.Invoke("Orders", "ScaleQty", "two", "1.5", IDONull.Value)).Message);
             Assert.Equal("Method Orders.Nothing not found.",
-                Assert.Throws<MGException>(() => Invoke("Orders", "Nothing")).Message);
+                Assert.Throws<MGException>(() => runtime.Invoke("Orders", "Nothing")).Message);
             Assert.Equal("Method Orders.LoadLarge is a custom load method and my not be invoked directly.",
-                Assert.Throws<MGException>(() => Invoke("Orders", "LoadLarge", 20)).Message);
+                Assert.Throws<MGException>(() => runtime.Invoke("Orders", "LoadLarge", 20)).Message);
         }
 
         [Fact]
         public void ImportStoresTheImageAndWithALockOwnerLinksTheClassAndMethods()
         {
             Import(null);
-            Assert.Equal((long)Image("OrdersExtension").Length, runtime.Scalar(
+            Assert.Equal((long)RuntimeFixture.Image("OrdersExtension").Length, runtime.Scalar(
                 "SELECT length(AssemblyImage) FROM ido_CustomAssembly WHERE AssemblyName = 'OrdersExtension' AND DevelopmentFlag = 0 AND LockBy IS NULL"));
             Assert.Equal(0L, runtime.Scalar("SELECT COUNT(*) FROM ido_Methods WHERE DevelopmentFlag = 1"));
 
@@ -154,17 +136,17 @@ namespace Dorsatix.IDO.Tests
         public void ImportRefusesAnAssemblyWithoutTheAttributeAndAnUnknownConfiguration()
         {
             Assert.Equal("AppServer is not a valid IDO extension class assembly.  IDOExtensionClassAssembly attribute not found.",
-                Assert.Throws<ApplicationException>(() => IDORuntime.ImportExtensionClassAssembly(RuntimeFixture.ConfigName, null, Image("AppServer"), null)).Message);
+                Assert.Throws<ApplicationException>(() => IDORuntime.ImportExtensionClassAssembly(RuntimeFixture.ConfigName, null, RuntimeFixture.Image("AppServer"), null)).Message);
             Assert.Equal("Configuration Nope not found.",
-                Assert.Throws<MGException>(() => IDORuntime.ImportExtensionClassAssembly("Nope", null, Image("OrdersExtension"), null)).Message);
+                Assert.Throws<MGException>(() => IDORuntime.ImportExtensionClassAssembly("Nope", null, RuntimeFixture.Image("OrdersExtension"), null)).Message);
         }
 
         [Fact]
         public void ClassNotesFlagTellsWhetherATableHasNotes()
         {
-            Assert.Equal("0", Invoke("ClassNotes", "GetClassNotesFlag", "Orders", IDONull.Value).Parameters[1].Value);
+            Assert.Equal("0", runtime.Invoke("ClassNotes", "GetClassNotesFlag", "Orders", IDONull.Value).Parameters[1].Value);
             runtime.Sql("INSERT INTO ClassNotes (TableName, NoteSeq, NoteText) VALUES ('Orders', 1, 'Check the reference.')");
-            Assert.Equal("1", Invoke("ClassNotes", "GetClassNotesFlag", "Orders", IDONull.Value).Parameters[1].Value);
+            Assert.Equal("1", runtime.Invoke("ClassNotes", "GetClassNotesFlag", "Orders", IDONull.Value).Parameters[1].Value);
         }
     }
 }

@@ -77,6 +77,41 @@ namespace Dorsatix.IDO.Tests
         }
 
         /// <summary>
+        /// Invokes the IDO's method behind the licence check, for the default user.
+        /// </summary>
+        public InvokeResponseData Invoke(string idoName, string method, params object[] parameters)
+        {
+            InvokeRequestData request = new InvokeRequestData();
+            request.IDOName = idoName;
+            request.MethodName = method;
+            foreach (object parameter in parameters)
+                request.Parameters.Add(parameter);
+            using (Enter())
+            using (IVirtualIDO ido = CreateIDO(idoName))
+                return ido.Invoke(request);
+        }
+
+        /// <summary>
+        /// An item of the action; its properties are modified but for the key OrderNum of an
+        /// update or a delete.
+        /// </summary>
+        public static IDOUpdateItem Item(UpdateAction action, int itemNumber, params object[] nameValues)
+        {
+            IDOUpdateItem item = new IDOUpdateItem(action, null, itemNumber);
+            for (int i = 0; i < nameValues.Length; i += 2)
+                item.Properties.Add((string)nameValues[i], nameValues[i + 1], action == UpdateAction.Insert || (string)nameValues[i] != "OrderNum");
+            return item;
+        }
+
+        /// <summary>
+        /// The image of an assembly built beside the tests.
+        /// </summary>
+        public static byte[] Image(string assembly)
+        {
+            return File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, assembly + ".dll"));
+        }
+
+        /// <summary>
         /// Runs SQL on the test database outside the runtime.
         /// </summary>
         public void Sql(string sql)

@@ -24,7 +24,7 @@ namespace Dorsatix.IDO.Tests
             this.runtime = runtime;
             if (runtime.Scalar("SELECT COUNT(*) FROM ido_CustomAssembly WHERE AssemblyName = 'Talverix'").Equals(0L))
             {
-                IDORuntime.ImportExtensionClassAssembly(RuntimeFixture.ConfigName, null, File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Talverix.dll")), null);
+                IDORuntime.ImportExtensionClassAssembly(RuntimeFixture.ConfigName, null, RuntimeFixture.Image("Talverix"), null);
                 runtime.Sql(
                     "INSERT INTO TalverixJobs (Job, Suffix, RetreadStage, RetreadLevel, PartNumber, FullorPart, RouteCard, Customer, CustomerShortName, TyreSize, SerialNumber, " +
                     "Manufacturer, Vacuum, PlyRating, PatternType, PlantNumber, LoadRating, SkidDepth, SpeedRating, TSOC62, ETSOC62) VALUES " +
@@ -35,14 +35,7 @@ namespace Dorsatix.IDO.Tests
 
         private InvokeResponseData Invoke(string method, params object[] parameters)
         {
-            InvokeRequestData request = new InvokeRequestData();
-            request.IDOName = "TalverixJobs";
-            request.MethodName = method;
-            foreach (object parameter in parameters)
-                request.Parameters.Add(parameter);
-            using (runtime.Enter())
-            using (IVirtualIDO ido = runtime.CreateIDO("TalverixJobs"))
-                return ido.Invoke(request);
+            return runtime.Invoke("TalverixJobs", method, parameters);
         }
 
         private string Stencil()

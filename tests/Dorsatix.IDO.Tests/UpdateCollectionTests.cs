@@ -20,17 +20,6 @@ namespace Dorsatix.IDO.Tests
             this.runtime = runtime;
         }
 
-        /// <summary>
-        /// An item; its properties are modified but for an update's key OrderNum.
-        /// </summary>
-        private static IDOUpdateItem Item(UpdateAction action, int itemNumber, params object[] nameValues)
-        {
-            IDOUpdateItem item = new IDOUpdateItem(action, null, itemNumber);
-            for (int i = 0; i < nameValues.Length; i += 2)
-                item.Properties.Add((string)nameValues[i], nameValues[i + 1], action == UpdateAction.Insert || (string)nameValues[i] != "OrderNum");
-            return item;
-        }
-
         private UpdateCollectionResponseData Save(UpdateCollectionRequestData request, Action<IVirtualIDO> prepare = null)
         {
             using (runtime.Enter())
@@ -59,9 +48,9 @@ namespace Dorsatix.IDO.Tests
         {
             runtime.Sql("INSERT INTO Orders (OrderNum, Customer) VALUES (200, 'Old'), (201, 'Gone')");
             UpdateCollectionResponseData response = Save(Request(
-                Item(UpdateAction.Insert, 1, "OrderNum", 202, "Customer", "New", "Qty", 3, "Note", "fresh"),
-                Item(UpdateAction.Update, 2, "OrderNum", 200, "Customer", "Changed"),
-                Item(UpdateAction.Delete, 3, "OrderNum", 201)));
+                RuntimeFixture.Item(UpdateAction.Insert, 1, "OrderNum", 202, "Customer", "New", "Qty", 3, "Note", "fresh"),
+                RuntimeFixture.Item(UpdateAction.Update, 2, "OrderNum", 200, "Customer", "Changed"),
+                RuntimeFixture.Item(UpdateAction.Delete, 3, "OrderNum", 201)));
 
             Assert.Equal(new[] { 2, 1 }, response.Items.Select(i => i.ItemNumber));
             Assert.Equal("New", Value("Customer", 202));
@@ -80,7 +69,7 @@ namespace Dorsatix.IDO.Tests
                 itemID = ido.LoadCollection(new LoadCollectionRequestData("Orders", "OrderNum, Qty", "OrderNum = 4", "", 0)).Items[0].ItemID;
             runtime.Sql("UPDATE Orders SET Qty = 41, RecordDate = '2026-02-02 00:00:00.000' WHERE OrderNum = 4");
 
-            IDOUpdateItem item = Item(UpdateAction.Update, 1, "Qty", 42);
+            IDOUpdateItem item = RuntimeFixture.Item(UpdateAction.Update, 1, "Qty", 42);
             item.ItemID = itemID;
             item.UseOptimisticLocking = true;
             UpdateCollectionException ex = Assert.Throws<UpdateCollectionException>(() => Save(Request(item)));
@@ -93,7 +82,7 @@ namespace Dorsatix.IDO.Tests
         public void UpdateByKeysAndRefreshReturnsANewItemID()
         {
             runtime.Sql("INSERT INTO Orders (OrderNum, RecordDate, RowPointer) VALUES (210, '2026-01-01', 'A0000000-0000-0000-0000-000000000210')");
-            UpdateCollectionRequestData request = Request(Item(UpdateAction.Update, 1, "OrderNum", 210, "Status", "Held", "_ItemId", ""));
+            UpdateCollectionRequestData request = Request(RuntimeFixture.Item(UpdateAction.Update, 1, "OrderNum", 210, "Status", "Held", "_ItemId", ""));
             request.RefreshAfterUpdate = true;
             IDOUpdateItem saved = Save(request).Items.Single();
 
@@ -108,7 +97,7 @@ namespace Dorsatix.IDO.Tests
         [Fact]
         public void CustomSaveFailureStopsTheSaveWithItsMessage()
         {
-            UpdateCollectionRequestData request = Request(Item(UpdateAction.Update, 1, "OrderNum", 5, "Qty", 5000));
+            UpdateCollectionRequestData request = Request(RuntimeFixture.Item(UpdateAction.Update, 1, "OrderNum", 5, "Qty", 5000));
             request.CustomUpdate = "STD, CheckQty(OrderNum, Qty, MESSAGE)";
             Assert.Equal("Quantity 5000 is over the limit.", Assert.Throws<UpdateCollectionException>(() => Save(request)).Message);
             Assert.Equal(50L, Value("Qty", 5));
@@ -118,8 +107,8 @@ namespace Dorsatix.IDO.Tests
         public void AFailingItemRollsTheWholeRequestBack()
         {
             Assert.Throws<UpdateCollectionException>(() => Save(Request(
-                Item(UpdateAction.Update, 1, "OrderNum", 1, "Customer", "Rolled"),
-                Item(UpdateAction.Update, 2, "OrderNum", 999, "Customer", "Nobody"))));
+                RuntimeFixture.Item(UpdateAction.Update, 1, "OrderNum", 1, "Customer", "Rolled"),
+                RuntimeFixture.Item(UpdateAction.Update, 2, "OrderNum", 999, "Customer", "Nobody"))));
             Assert.Equal("Ames", Value("Customer", 1));
         }
 
@@ -127,9 +116,9 @@ namespace Dorsatix.IDO.Tests
         public void OneItemPerTransactionKeepsEarlierItemsAndReportsThePath()
         {
             UpdateCollectionRequestData request = Request(
-                Item(UpdateAction.Insert, 1, "OrderNum", 300, "Customer", "Kept"),
-                Item(UpdateAction.Insert, 2, "OrderNum", 301, "Customer", "Bad", "Reference", "R1"),
-                Item(UpdateAction.Insert, 3, "OrderNum", 302, "Customer", "Bad", "Reference", "R1"));
+                RuntimeFixture.Item(UpdateAction.Insert, 1, "OrderNum", 300, "Customer", "Kept"),
+                RuntimeFixture.Item(UpdateAction.Insert, 2, "OrderNum", 301, "Customer", "Bad", "Reference", "R1"),
+                RuntimeFixture.Item(UpdateAction.Insert, 3, "OrderNum", 302, "Customer", "Bad", "Reference", "R1"));
             request.TxnScope = TxnScope.Item;
 
             // The per-item save of RuntimeRequestManager, run behind the licence check on this IDO.
@@ -153,7 +142,7 @@ namespace Dorsatix.IDO.Tests
         public void UniqueKeyViolationGivesTheConstraintsMessage()
         {
             runtime.Sql("UPDATE Orders SET Reference = 'REF-1' WHERE OrderNum = 1");
-            UpdateCollectionException ex = Assert.Throws<UpdateCollectionException>(() => Save(Request(Item(UpdateAction.Update, 7, "OrderNum", 2, "Reference", "REF-1"))));
+            UpdateCollectionException ex = Assert.Throws<UpdateCollectionException>(() => Save(Request(RuntimeFixture.Item(UpdateAction.Update, 7, "OrderNum", 2, "Reference", "REF-1"))));
             Assert.Equal("Another order has this reference.", ex.Message);
             Assert.Equal("7", ex.ErrorItem);
         }
@@ -179,16 +168,16 @@ namespace Dorsatix.IDO.Tests
                 // The test save of a suspended item runs on an IDO made through CreateVirtualIDO,
                 // which the licence refuses.
                 Assert.Equal("User is not licensed for Orders IDO",
-                    Assert.Throws<MGException>(() => Save(Request(Item(UpdateAction.Update, 1, "OrderNum", 220, "Qty", 5)))).Message);
+                    Assert.Throws<MGException>(() => Save(Request(RuntimeFixture.Item(UpdateAction.Update, 1, "OrderNum", 220, "Qty", 5)))).Message);
 
                 // Behind the check, the test save fires the suspending handler in validating mode
                 // and is rolled back.
                 using (runtime.Enter())
                 using (IVirtualIDO ido = runtime.CreateIDO("Orders"))
                 {
-                    ((IVirtualIDOInternal)ido).DoSuspendingSaveAndRollBack(Request(Item(UpdateAction.Update, 1, "OrderNum", 220, "Qty", 7)));
+                    ((IVirtualIDOInternal)ido).DoSuspendingSaveAndRollBack(Request(RuntimeFixture.Item(UpdateAction.Update, 1, "OrderNum", 220, "Qty", 7)));
                     Assert.Equal("Orders over 100 need a valid approver.", Assert.ThrowsAny<Exception>(() =>
-                        ((IVirtualIDOInternal)runtime.CreateIDO("Orders")).DoSuspendingSaveAndRollBack(Request(Item(UpdateAction.Update, 1, "OrderNum", 220, "Qty", 500)))).Message);
+                        ((IVirtualIDOInternal)runtime.CreateIDO("Orders")).DoSuspendingSaveAndRollBack(Request(RuntimeFixture.Item(UpdateAction.Update, 1, "OrderNum", 220, "Qty", 500)))).Message);
                 }
                 Assert.Equal(30L, Value("Qty", 220));
                 Assert.Equal(0L, runtime.Scalar("SELECT COUNT(*) FROM SuspendedEvents WHERE RowPointer = 'A0000000-0000-0000-0000-000000000220' AND UserName = 'tester'"));
@@ -198,7 +187,7 @@ namespace Dorsatix.IDO.Tests
                 using (runtime.Enter())
                 using (IVirtualIDO ido = runtime.CreateIDO("Orders"))
                 {
-                    IDOUpdateItem original = Item(UpdateAction.Update, 1, "OrderNum", 220, "Qty", 500);
+                    IDOUpdateItem original = RuntimeFixture.Item(UpdateAction.Update, 1, "OrderNum", 220, "Qty", 500);
                     UpdateCollectionRequestData request = Request((IDOUpdateItem)Private("CreateSuspendFlagUpdateItem").Invoke(ido, new object[] { original }));
                     request.CustomUpdate = "STD,SuspendAttachments('Orders',RowPointer),REF";
                     UpdateCollectionCommand cmd = new UpdateCollectionCommand(new CommandRunner((ICommandContext)ido));
