@@ -220,8 +220,7 @@ namespace Talverix
         [IDOMethod]
         public int WriteStencilToTextFile(string strFilePath, string Job, int Suffix)
         {
-            // Always returns 0; errors are caught into strAltText, which is not returned, so a
-            // failed lookup only shows as a short or empty file.
+            // Returns 0, or -1 when the query or a write fails; the file may then be short or empty.
             int WriteStencilToTextFileRetVal = 0;
             string strAltText;
             FileStream CreatedFile;
@@ -322,6 +321,7 @@ namespace Talverix
                     catch (Exception Exc2)
                     {
                         strAltText = Exc2.Message;
+                        WriteStencilToTextFileRetVal = -1;
                     }
                     finally
                     {
@@ -332,6 +332,7 @@ namespace Talverix
             catch (Exception err)
             {
                   strAltText = err.Message;
+                  WriteStencilToTextFileRetVal = -1;
             }
             return WriteStencilToTextFileRetVal;
         }
