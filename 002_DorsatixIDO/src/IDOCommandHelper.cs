@@ -75,8 +75,8 @@ namespace Dorsatix.IDO
 
 		public UpdateCollectionResponseData UpdateCollection(UpdateCollectionRequestData requestData)
 		{
-			IVirtualIDO IDO = IDORuntime.Context.CreateVirtualIDO(requestData.IDOName);
-			return IDO.UpdateCollection(requestData);
+			using (IVirtualIDO IDO = IDORuntime.Context.CreateVirtualIDO(requestData.IDOName))
+				return IDO.UpdateCollection(requestData);
 		}
 
 		public InvokeResponseData Invoke(string idoName, string methodName, params object[] parameters)

@@ -274,29 +274,27 @@ namespace Dorsatix.IDO
                                 invokeResponseData.Parameters[1].GetValue<byte>(0) != 0;
                         }
 
-                        // Check if this IDO has Inserting event handlers and if so
-                        // include that in the response.
                         requestData.IncludeClassNotesFlag = true;
+                    }
 
-                        if (requestData.IncludeSuspendingInsertInfo)
+                    // Check if this IDO has Inserting event handlers and if so
+                    // include that in the response.
+                    if (requestData.IncludeSuspendingInsertInfo)
+                    {
+                        EventSystemCache esc = IDORuntime.GetEventSystemCache();
+                        IDOEventInfoKey eventKey = new IDOEventInfoKey(requestData.IDOName);
+
+                        // The cache lock is held only while the event info is read and
+                        // released when the using block ends.
+                        using (ICacheLock<IDOEventInfo> eventEntry = esc[eventKey])
                         {
-                            EventSystemCache esc = IDORuntime.GetEventSystemCache();
-                            IDOEventInfoKey eventKey = new IDOEventInfoKey(requestData.IDOName);
+                            response.InsertPostedToWorkflow =
+                                eventEntry.Value.AnySuspendingInsertEventHandlers;
 
-                            // The cache lock is held only while the event info is read and
-                            // released when the using block ends.
-                            using (ICacheLock<IDOEventInfo> eventEntry = esc[eventKey])
+                            if (response.InsertPostedToWorkflow)
                             {
-                                // Suspending-insert info is gathered only when class notes were
-                                // also requested, since this block sits inside that branch.
-                                response.InsertPostedToWorkflow =
-                                    eventEntry.Value.AnySuspendingInsertEventHandlers;
-
-                                if (response.InsertPostedToWorkflow)
-                                {
-                                    response.SuspendingInsertInitiatorNames =
-                                        eventEntry.Value.GetSuspendingInsertEventInitiators();
-                                }
+                                response.SuspendingInsertInitiatorNames =
+                                    eventEntry.Value.GetSuspendingInsertEventInitiators();
                             }
                         }
                     }
@@ -319,8 +317,8 @@ namespace Dorsatix.IDO
             }
             else
             {
-                IVirtualIDO ido = IDORuntime.Context.CreateVirtualIDO(requestData.IDOName);
-                response = ido.LoadCollection(requestData);
+                using (IVirtualIDO ido = IDORuntime.Context.CreateVirtualIDO(requestData.IDOName))
+                    response = ido.LoadCollection(requestData);
                 errorMessage = String.Empty;
             }
 
@@ -345,8 +343,8 @@ namespace Dorsatix.IDO
                 // by item through UpdateCollectionOneItemPerTxn.
                 if (requestData.TxnScope == TxnScope.None)
                 {
-                    IVirtualIDO ido = IDORuntime.Context.CreateVirtualIDO(requestData.IDOName);
-                    response = ido.UpdateCollection(requestData);
+                    using (IVirtualIDO ido = IDORuntime.Context.CreateVirtualIDO(requestData.IDOName))
+                        response = ido.UpdateCollection(requestData);
                 }
                 else
                 {
@@ -579,8 +577,8 @@ namespace Dorsatix.IDO
             }
             else
             {
-                IVirtualIDO ido = IDORuntime.Context.CreateVirtualIDO(requestData.IDOName);
-                response = ido.Invoke(requestData);
+                using (IVirtualIDO ido = IDORuntime.Context.CreateVirtualIDO(requestData.IDOName))
+                    response = ido.Invoke(requestData);
                 errorMessage = String.Empty;
             }
 

@@ -60,6 +60,25 @@ namespace Dorsatix.IDO.Tests
         }
 
         [Fact]
+        public void GetPropertyInfoTellsOfSuspendingInserts()
+        {
+            runtime.Sql("INSERT INTO EventHandlers (EventName, IDOName, Initiator, Sequence, Suspends, ProcedureName) VALUES ('IdoOnItemInsert', 'Orders', 'Form.OrderForm', 1, 1, 'X')");
+            runtime.Manager.DiscardMetadataCache();
+            try
+            {
+                IDORequestResult result = Process("<IDORequest RequestType='GetPropertyInfo'><GetPropertyInfoRequestData IDOName='Orders' IncludeSuspendingInsertInfo='true'/></IDORequest>");
+                GetPropertyInfoResponseData info = (GetPropertyInfoResponseData)PayloadBase.FromXml(result.Payload);
+                Assert.True(info.InsertPostedToWorkflow);
+                Assert.Equal(new[] { "Form.OrderForm" }, info.SuspendingInsertInitiatorNames);
+            }
+            finally
+            {
+                runtime.Sql("DELETE FROM EventHandlers WHERE IDOName = 'Orders'");
+                runtime.Manager.DiscardMetadataCache();
+            }
+        }
+
+        [Fact]
         public void IDORequestsAreRefusedByTheLicence()
         {
             IDORequestResult result = Process("<IDORequest RequestType='LoadCollection'><LoadCollectionRequestData IDOName='Orders' PropertyList='OrderNum'/></IDORequest>");

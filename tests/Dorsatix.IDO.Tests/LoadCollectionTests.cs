@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using Dorsatix.Core.Common;
+using Dorsatix.IDO.DataAccess;
+using Dorsatix.IDO.Metadata;
 using Dorsatix.IDO.Protocol;
 using Xunit;
 
@@ -84,6 +86,30 @@ namespace Dorsatix.IDO.Tests
             LoadCollectionResponseData back = Load(request);
             Assert.Equal(new[] { "1", "2" }, Column(back, "OrderNum"));
             Assert.False(back.MoreItems);
+
+            // Back from a page whose last sort value, Reference, is null: no row lies before a null.
+            request = new LoadCollectionRequestData("Orders", "OrderNum", "OrderNum <= 5", "OrderNum, Reference", 2);
+            request.EnableBookmark = true;
+            request.Bookmark = Load(request).Bookmark;
+            request.LoadType = LoadCollectionType.Next;
+            request.Bookmark = Load(request).Bookmark;
+            request.LoadType = LoadCollectionType.Previous;
+            Assert.Equal(new[] { "1", "2" }, Column(Load(request), "OrderNum"));
+        }
+
+        [Fact]
+        public void ReadModeSetsTheIsolationLevel()
+        {
+            using (runtime.Enter())
+            {
+                IIDOMetadata orders = IDORuntime.GetMetadataCache().IDODefinitions.GetIDODefinition("Orders", "tester");
+                LoadCollectionRequestData request = new LoadCollectionRequestData("Orders", "OrderNum", "", "", 0);
+                string filters;
+                request.ReadMode = ReadMode.DirtyRead;
+                Assert.StartsWith("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED", new CommandBuilder(orders).CreateQuery(request, null, out filters).PrimaryCommand.CommandText);
+                request.ReadMode = ReadMode.ForceCommittedRead;
+                Assert.DoesNotContain("UNCOMMITTED", new CommandBuilder(orders).CreateQuery(request, null, out filters).PrimaryCommand.CommandText);
+            }
         }
 
         [Fact]

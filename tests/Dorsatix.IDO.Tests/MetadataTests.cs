@@ -62,6 +62,38 @@ namespace Dorsatix.IDO.Tests
         }
 
         [Fact]
+        public void UnusualMetadataRowsStillLoad()
+        {
+            // A secondary table stored as code 2, a result set of a method that is gone, and a
+            // table whose name holds a dot.
+            runtime.Sql(
+                "CREATE TABLE \"Odd.Items\" (Name nvarchar(10));" +
+                "INSERT INTO ido_Collections (CollectionName, ServerName) VALUES ('Regions', 'Sales');" +
+                "INSERT INTO ido_Tables (CollectionName, TableName, TableAlias, TableType, JoinType, JoinText) VALUES " +
+                "('Regions', 'Orders', 'o', 3, -1, NULL), ('Regions', 'OrderNotes', 'n', 2, 1, ' n.OrderNum = o.OrderNum ');" +
+                "INSERT INTO ido_MethodResultSets (CollectionName, MethodName, PropertyName, Sequence) VALUES ('Regions', 'Gone', 'Name', 1)");
+            IDORuntime.DiscardMetadataCache();
+            try
+            {
+                using (runtime.Enter())
+                {
+                    IDODefinitionCollection definitions = IDORuntime.GetMetadataCache().IDODefinitions;
+                    IIDOMetadata regions = definitions.GetIDODefinition("Regions", "tester");
+                    Assert.Equal(TableType.Secondary, regions.Tables["n"].TableType);
+                    Assert.Equal("n.OrderNum = o.OrderNum", regions.Tables["n"].JoinClause);
+                    Assert.Equal(0, ((System.IComparable)regions.Tables.PrimaryBaseTable).CompareTo(regions.Tables.PrimaryBaseTable));
+                    Assert.NotNull(definitions.GetIDODefinition("TABLE!Odd.Items", "tester"));
+                }
+            }
+            finally
+            {
+                runtime.Sql("DROP TABLE \"Odd.Items\"; DELETE FROM ido_Collections WHERE CollectionName = 'Regions';" +
+                    "DELETE FROM ido_Tables WHERE CollectionName = 'Regions'; DELETE FROM ido_MethodResultSets WHERE CollectionName = 'Regions'");
+                IDORuntime.DiscardMetadataCache();
+            }
+        }
+
+        [Fact]
         public void ComLoadSetReadsColumnsAndNullFlags()
         {
             object[] columns = { new object[] { 1, 2 }, new object[] { "a", "b" } };

@@ -196,6 +196,15 @@ namespace Dorsatix.IDO.Tests
             Assert.True(p[3].ByRef);
             Assert.Empty(seq.Methods[1].Parameters);
             Assert.Throws<Dorsatix.Core.Common.MGException>(() => PostQueryMethodSequence.Parse("Price(Item Total)"));
+            Assert.Equal("Flag", PostQueryMethodSequence.Parse("BYREF Flag").Methods.Single().Name);
+
+            // A text left open is a parse error, found at once.
+            string open = "Price(Item, '" + new string('a', 40) + ")";
+            Assert.True(System.Threading.Tasks.Task.Run(() =>
+            {
+                Assert.Throws<Dorsatix.Core.Common.MGException>(() => PostQueryMethodSequence.Parse(open));
+                Assert.Throws<Dorsatix.Core.Common.MGException>(() => new SaveOperationSequence(open, false));
+            }).Wait(5000));
         }
     }
 }

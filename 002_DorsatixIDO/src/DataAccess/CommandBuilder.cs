@@ -77,7 +77,7 @@ namespace Dorsatix.IDO.DataAccess
 				IDORuntime.DefaultReadMode == ReadMode.ForceCommittedRead)
 				resultReadMode = ReadMode.ForceCommittedRead;
 
-			if (resultReadMode == ReadMode.ForceCommittedRead)
+			if (resultReadMode == ReadMode.DirtyRead)
 				sb.AppendLine("SET TRANSACTION ISOLATION LEVEL READ UNCOMMITTED");
 
 			// Verify/adjust the properties selected
@@ -166,7 +166,7 @@ namespace Dorsatix.IDO.DataAccess
 			if (!string.IsNullOrEmpty(orderBy))
 				sb.AppendFormat("\nORDER BY {0}", orderBy);
 
-			if (resultReadMode == ReadMode.ForceCommittedRead)
+			if (resultReadMode == ReadMode.DirtyRead)
 			{
 				// Reset transaction isolation level so the connection can be reused...
 				sb.AppendLine();
@@ -306,7 +306,7 @@ namespace Dorsatix.IDO.DataAccess
 						else if (!bookmark.DescendingFlags[j] && requestData.LoadType == LoadCollectionType.Next ||
 							bookmark.DescendingFlags[j] && requestData.LoadType == LoadCollectionType.Previous)
 							format = "({0} IS NOT NULL)";
-						else format = string.Empty;
+						else format = "(1 = 0)"; // no row lies beyond a null in this direction
 
 						disjunction.AppendFormat(format, bookmark.PropertyNames[j]);
 					}

@@ -592,8 +592,11 @@ namespace Dorsatix.IDO.DataAccess
         {
           if (IntrinsicMethodInvoker.IsIntrinsicMethod(step.Method.Name))
           {
-            IMethodInvoker mig = new IntrinsicMethodInvoker(idoDef, step.Method.Name, this.ListOfIDOMethodParameter2InvokeParameterList(step.Method.Name, step.Method.Parameters, updateItem));
-            mig.Invoke();
+            using (IMethodInvoker mig = new IntrinsicMethodInvoker(idoDef, step.Method.Name, this.ListOfIDOMethodParameter2InvokeParameterList(step.Method.Name, step.Method.Parameters, updateItem)))
+            using (MethodResult result = mig.Invoke())
+            {
+              // a save step's result is not used
+            }
           }
           else
           {

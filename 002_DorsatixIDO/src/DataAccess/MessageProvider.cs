@@ -140,7 +140,7 @@ namespace Dorsatix.IDO.DataAccess {
           SqlError sqlErrNext = sqlex.Errors[i + 1];
           // Skips an error whose text the next FireEvent error repeats, so the same message is not
           // shown twice.
-          if (sqlErrNext.Procedure.StartsWith("FireEvent")) {
+          if (sqlErrNext.Procedure != null && sqlErrNext.Procedure.StartsWith("FireEvent")) {
             string errorTextNext = TranslateSqlError(sqlErrNext);
             if (errorTextNext.Contains(errorTextThis))
               continue;

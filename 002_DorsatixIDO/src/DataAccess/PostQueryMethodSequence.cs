@@ -38,7 +38,7 @@ namespace Dorsatix.IDO.DataAccess
 		private static Regex postQueryRegex = new Regex(POST_QUERY_REGEX, RegexOptions.Compiled);
 		private const string POST_QUERY_REGEX =
 		@"(?<byref>BYREF)" +								// BYREF
-		@"|N?\'(?<string>(([^\']*(\'\')*[^\']*)*))\'" +		// possible national character prefix, with escapted apostrophe inside pair of apostrophes
+		@"|N?\'(?<string>([^\']|\'\')*)\'" +		// possible national character prefix, with escapted apostrophe inside pair of apostrophes
 		@"|(?<number>-?((\d+(\.\d*)?)|(\.\d+)))"+
 		@"|(?<delimiter>[(),])" +							// various delimiters
 		@"|(?<identifier>[_a-zA-Z][_a-zA-Z0-9]*\.?[_a-zA-Z0-9]*)" +	// matches IDO[.Property] - The period should only be allowed with IDO.Property[ Property2 [ ...]] (i.e. when parenthesis are involved).
@@ -49,6 +49,9 @@ namespace Dorsatix.IDO.DataAccess
 		{
 			this.postQuerySpec = postQuerySpec.Trim();
 			Match match = postQueryRegex.Match(this.postQuerySpec);
+			// the optional leading BYREF of the grammar
+			if (match.Groups["byref"].Success)
+				match = SkipWhiteSpace(match.NextMatch());
 			while (match.Success)
 			{
 				// match method, skipping and placing methods in the postQueryMethods collection

@@ -187,7 +187,7 @@ namespace Dorsatix.IDO.Metadata
                 assemblyImage = File.ReadAllBytes(localPath);
 
                 // Load the debug symbols
-                string pdbFile = localPath.Replace(".dll", ".pdb");
+                string pdbFile = Path.ChangeExtension(localPath, ".pdb");
                 if (File.Exists(pdbFile))
                 {
                     debugSymbols = File.ReadAllBytes(pdbFile);

@@ -87,12 +87,12 @@ namespace Dorsatix.IDO.Metadata
 		#region IComparable Members
 
 		/// <summary>
-		/// Compares the type name with the argument as given, so the argument is expected to be a
-		/// string.
+		/// Compares the type name with another data type's name, or with the argument as given.
 		/// </summary>
 		public int CompareTo(object obj)
 		{
-			return this.typeName.CompareTo(obj);
+			DataType other = obj as DataType;
+			return this.typeName.CompareTo(other != null ? other.typeName : obj);
 		}
 
 		#endregion

@@ -63,7 +63,7 @@ namespace Dorsatix.IDO.Metadata
                     if (schemaCache.TableExists(this.GetDynamicTableIDOTableName(idoName)))
                     {
                         info = new IDOVersionInfo(idoName);
-                        this.IDOVersionInfoMap[idoName] = info;
+                        this.IDOVersionInfoMap[unprefixedName] = info;
                     }
                 }
 

@@ -82,10 +82,10 @@ namespace Dorsatix.IDO.Metadata
                         while (reader.Read())
                         {
                             string methodName = reader.GetString(0);
-                            // Unlike the parameter pass, an unknown method name here throws a
-                            // NullReferenceException.
                             Method method = this[methodName];
-                            method.ResultSetProperties.Add(reader.GetString(1));
+                            // As in the parameter pass, rows for unknown methods are skipped.
+                            if (method != null)
+                                method.ResultSetProperties.Add(reader.GetString(1));
                         }
                     }
                 }

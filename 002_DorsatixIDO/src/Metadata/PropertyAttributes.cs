@@ -151,6 +151,12 @@ namespace Dorsatix.IDO.Metadata
                 decimalPos = short.Parse(attrValue);
             }
 
+            attrValue = ownedBy.GetEffectiveAttribute(AttributeName.DisplayDecimalPos);
+            if (attrValue != null)
+            {
+                displayDecimalPos = short.Parse(attrValue);
+            }
+
             // process other attributes
             attrValue = ownedBy.GetEffectiveAttribute(AttributeName.IsRequired);
             // A property is nullable only when IsRequired is exactly "0". A missing value leaves

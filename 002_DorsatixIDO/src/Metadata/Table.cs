@@ -71,7 +71,7 @@ namespace Dorsatix.IDO.Metadata
         /// Maps the stored code to a type: 1 is Base, 3 is Primary, and any other value, including
         /// 0 or 2, becomes Secondary.
         /// </summary>
-        private TableType TableTypeFromCode(short code)
+        internal static TableType TableTypeFromCode(short code)
         {
             TableType tt = TableType.Secondary;
 
@@ -88,8 +88,7 @@ namespace Dorsatix.IDO.Metadata
         }
 
         /// <summary>
-        /// Any non-Table object sorts after this one. If both tables are Primary, each compares as
-        /// -1 to the other, so the order between them is not symmetric.
+        /// Any non-Table object sorts after this one. Two tables of the same type compare by alias.
         /// </summary>
         int IComparable.CompareTo(object obj)
         {
@@ -100,11 +99,11 @@ namespace Dorsatix.IDO.Metadata
             {
                 compareValue = -1;
             }
-            else if (TableType == TableType.Primary)
+            else if (TableType == TableType.Primary && t.TableType != TableType.Primary)
             {
                 compareValue = -1;
             }
-            else if (t.TableType == TableType.Primary)
+            else if (t.TableType == TableType.Primary && TableType != TableType.Primary)
             {
                 compareValue = 1;
             }

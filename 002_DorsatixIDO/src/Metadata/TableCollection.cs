@@ -52,7 +52,7 @@ namespace Dorsatix.IDO.Metadata
                             Table t = new Table(reader.GetString(1), this);
 
                             t.Name = reader.GetString(0);
-                            t.TableType = (TableType)reader.GetInt16(2);
+                            t.TableType = Table.TableTypeFromCode(reader.GetInt16(2));
                             t.JoinType = (TableJoinType)reader.GetInt16(3);
                             if (t.TableType == TableType.Secondary)
                             {

@@ -46,7 +46,7 @@ namespace Dorsatix.IDO.Protocol
     {
         protected static readonly Regex MethodSpecRegex = new Regex(
             @"(?<byref>\bBYREF\b)" +
-            @"|N?\'(?<string>(([^\']*(\'\')*[^\']*)*))\'" +
+            @"|N?\'(?<string>([^\']|\'\')*)\'" +
             @"|(?<number>-?((\d+(\.\d*)?)|(\.\d+)))" +
             @"|(?<delimiter>[(),])" +
             @"|(?<identifier>[_a-zA-Z][_a-zA-Z0-9]*\.?[_a-zA-Z0-9]*)" +
