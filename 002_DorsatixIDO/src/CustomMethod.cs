@@ -45,7 +45,7 @@ namespace Dorsatix.IDO
 				)
 				MGException.Throw("Wrong number of parameters in call to {0} method.", mMethodDef.Name);
 
-			// Coerse parameter data types
+			// Coerce parameter data types
 			object[] prms = new object[prmInfoArray.Length];
 			for (int pIdx = 0; pIdx < Parameters.Count; pIdx++)
 			{

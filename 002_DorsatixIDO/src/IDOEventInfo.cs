@@ -133,13 +133,13 @@ namespace Dorsatix.IDO {
     private ConnectionProfile profile;
     private bool ignoreBlankAccessAs;
 
-    private string _includeAccesAsList = string.Empty;
-    private string _excludeAccesAsList = string.Empty;
+    private string _includeAccessAsList = string.Empty;
+    private string _excludeAccessAsList = string.Empty;
 
-    public EventSystemCache(ConnectionProfile profile, string includeAccesAsList, string excludeAccesAsList, bool ignoreBlankAccessAs, Guid sessionID)
+    public EventSystemCache(ConnectionProfile profile, string includeAccessAsList, string excludeAccessAsList, bool ignoreBlankAccessAs, Guid sessionID)
       : this("PrivateEventSystemCache", profile, sessionID) {
-      _includeAccesAsList = includeAccesAsList;
-      _excludeAccesAsList = excludeAccesAsList;
+      _includeAccessAsList = includeAccessAsList;
+      _excludeAccessAsList = excludeAccessAsList;
       this.ignoreBlankAccessAs = ignoreBlankAccessAs;
     }
 
@@ -147,8 +147,8 @@ namespace Dorsatix.IDO {
       : this("GlobalEventSystemCache", profile, Guid.NewGuid()) {
     }
 
-    public string IncludeAccessAsList { get { return _includeAccesAsList; } }
-    public string ExcludeAccessAsList { get { return _excludeAccesAsList; } }
+    public string IncludeAccessAsList { get { return _includeAccessAsList; } }
+    public string ExcludeAccessAsList { get { return _excludeAccessAsList; } }
     public bool IgnoreBlankAccessAs { get { return ignoreBlankAccessAs; } }
 
     protected EventSystemCache(string cacheID, ConnectionProfile profile, Guid sessionID)
@@ -158,7 +158,7 @@ namespace Dorsatix.IDO {
     }
 
     protected override IDOEventInfo LoadItem(IDOEventInfoKey key) {
-      List<string> ieventsWithHandlers, ieventsWithSuspendingHandlers;
+      List<string> eventsWithHandlers, eventsWithSuspendingHandlers;
       IDOEventInfo result = null;
       List<string> suspendingInsertEventInitiators = null;
 
@@ -168,20 +168,20 @@ namespace Dorsatix.IDO {
         using (var con = GetDB()) {
           DataAccess.AppDB.InitializeSessionContext(con, instanceSessionID, "EventSystemCache");
           EventHandlers.GetIDOEventsWithHandlers(
-            con, key.IDO, key.Initiator, out ieventsWithHandlers, out ieventsWithSuspendingHandlers);
+            con, key.IDO, key.Initiator, out eventsWithHandlers, out eventsWithSuspendingHandlers);
           // Initiator lists are only gathered for the initiator-free key, which covers all
           // initiators of the IDO.
           if (string.IsNullOrEmpty(key.Initiator))
-            suspendingInsertEventInitiators = QuerySuspendingInsertEventIniatiators(con, key.IDO);
+            suspendingInsertEventInitiators = QuerySuspendingInsertEventInitiators(con, key.IDO);
         }
       }
 
       result = new IDOEventInfo(key);
-      result.SetEvents(ieventsWithHandlers, ieventsWithSuspendingHandlers, suspendingInsertEventInitiators);
+      result.SetEvents(eventsWithHandlers, eventsWithSuspendingHandlers, suspendingInsertEventInitiators);
       return result;
     }
 
-    private List<string> QuerySuspendingInsertEventIniatiators(System.Data.SqlClient.SqlConnection con, string idoName) {
+    private List<string> QuerySuspendingInsertEventInitiators(System.Data.SqlClient.SqlConnection con, string idoName) {
       DistinctStringList names = new DistinctStringList(false);
       List<string> values = null;
       using (var cmd = con.CreateCommand()) {
@@ -198,7 +198,7 @@ namespace Dorsatix.IDO {
               names.Clear();
               break;
             } else
-              names.Add(rdr.GetString(0).Trim()); // NOTE: need to trim becaue The DB sometimes comes back
+              names.Add(rdr.GetString(0).Trim()); // NOTE: need to trim because the DB sometimes comes back
                                                   // with padding on a varchar
           }
         }

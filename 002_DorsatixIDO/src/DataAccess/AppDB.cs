@@ -429,14 +429,14 @@ namespace Dorsatix.IDO.DataAccess
 
 		internal void InitializeSessionContext(Guid sessionID, string contextName)
 		{
-			ExecuteNonQuery(CreateInitSessoinContextCommand(sessionID, contextName));
+			ExecuteNonQuery(CreateInitSessionContextCommand(sessionID, contextName));
 		}
 
 		internal static void InitializeSessionContext(SqlConnection con, Guid sessionID, string contextName)
 		{
 			// This static variant executes directly on the given connection. It bypasses
 			// ExecuteCommand, so there is no logging, profile timeout or error translation.
-			SqlCommand cmd = CreateInitSessoinContextCommand(sessionID, contextName);
+			SqlCommand cmd = CreateInitSessionContextCommand(sessionID, contextName);
 			cmd.Connection = con;
 			cmd.ExecuteNonQuery();
 		}
@@ -516,7 +516,7 @@ namespace Dorsatix.IDO.DataAccess
 			}
 		}
 
-		private static SqlCommand CreateInitSessoinContextCommand(Guid sessionID, string contextName)
+		private static SqlCommand CreateInitSessionContextCommand(Guid sessionID, string contextName)
 		{
 			SqlCommand cmd = new SqlCommand();
 			// This keeps one row per server process (@@SPID). An existing row for this process is

@@ -458,7 +458,7 @@ namespace Dorsatix.IDO.DataAccess
 			List<bool> descendingFlags = new List<bool>();
 
 			Property primaryKey = currentIDODef.GetPrimaryRowIDProperty();
-			bool promotePrimaryKey = false;
+			bool skipKeyPromotion = false;
 			bool lastPropIsProperty = false;
 
 			if (string.IsNullOrEmpty(orderBy))
@@ -493,11 +493,11 @@ namespace Dorsatix.IDO.DataAccess
 
 			// Determine whether or not we need to promote the primary key to be included in the bookmark.
 			if (distinct || primaryKey != null && propertyNames.Contains(primaryKey.Name) || ContainsAllKeys(propertyNames))
-				promotePrimaryKey = true;
+				skipKeyPromotion = true;
 
 			// Is the primary property, if any, in the sort properties list? If not,
 			// promote the primary key to include in the bookmark.
-			if (!promotePrimaryKey)
+			if (!skipKeyPromotion)
 			{
 				if (primaryKey != null)
 				{

@@ -137,10 +137,10 @@ namespace Dorsatix.IDO.DataAccess
           IDO.Protocol.UpdateAction ua = IDO.Protocol.UpdateAction.Delete;
           IDO.Protocol.SaveOperationSequence saveOpSeq = requestData.DeleteSequence;
           //do the deletes, updates, and inserts.
-          bool keepLooping = false;
-          // The loop variable is inverted: it is set to true to stop after the insert pass. Order
-          // is deletes, then updates, then inserts, each with its own save sequence.
-          while (!keepLooping)
+          bool done = false;
+          // done is set after the insert pass. Order is deletes, then updates, then inserts, each
+          // with its own save sequence.
+          while (!done)
           {
             foreach (IDO.Protocol.IDOUpdateItem updateItem in requestData.Items)
             {
@@ -174,7 +174,7 @@ namespace Dorsatix.IDO.DataAccess
               saveOpSeq = requestData.InsertSequence;
             }
             else
-              keepLooping = true;
+              done = true;
           }
         }
         // post update events
@@ -313,9 +313,9 @@ namespace Dorsatix.IDO.DataAccess
           else
           {
             // reuse the array that is no longer needed to store the last row
-            object[] safeArray = previousRow ?? new object[qCmd.QueryProperties.Count];         // store the next to last row
+            object[] spareArray = previousRow ?? new object[qCmd.QueryProperties.Count];         // store the next to last row
             previousRow = lastRow;
-            lastRow = safeArray;
+            lastRow = spareArray;
             values.CopyTo(lastRow, 0);
           }
 
@@ -592,8 +592,8 @@ namespace Dorsatix.IDO.DataAccess
         {
           if (IntrinsicMethodInvoker.IsIntrinsicMethod(step.Method.Name))
           {
-            using (IMethodInvoker mig = new IntrinsicMethodInvoker(idoDef, step.Method.Name, this.ListOfIDOMethodParameter2InvokeParameterList(step.Method.Name, step.Method.Parameters, updateItem)))
-            using (MethodResult result = mig.Invoke())
+            using (IMethodInvoker invoker = new IntrinsicMethodInvoker(idoDef, step.Method.Name, this.ListOfIDOMethodParameter2InvokeParameterList(step.Method.Name, step.Method.Parameters, updateItem)))
+            using (MethodResult result = invoker.Invoke())
             {
               // a save step's result is not used
             }
@@ -675,7 +675,7 @@ namespace Dorsatix.IDO.DataAccess
         Metadata.Property idoProperty = idoDef.Properties[property.Name];
         if (idoProperty != null && idoProperty.KeySequence > 0)
         {
-          // check the corresponding SqlParamter
+          // check the corresponding SqlParameter
           if (cmd.Parameters.Contains(idoProperty.SqlParameterName))
           {
             SqlParameter sqlParameter = cmd.Parameters[idoProperty.SqlParameterName];
@@ -778,11 +778,11 @@ namespace Dorsatix.IDO.DataAccess
       // loop through the output parameters and update the update item
       for (int i = 0; i < step.Method.Parameters.Count; i++)
       {
-        IDO.Protocol.IDOMethodParameter definitonParameter = step.Method.Parameters[i];
-        if (!definitonParameter.IsMessage && !definitonParameter.IsLiteral && definitonParameter.ByRef)
+        IDO.Protocol.IDOMethodParameter definitionParameter = step.Method.Parameters[i];
+        if (!definitionParameter.IsMessage && !definitionParameter.IsLiteral && definitionParameter.ByRef)
         {
           // We have an output parameter
-          IDO.Protocol.IDOUpdateProperty updateProperty = updateItem.Properties[definitonParameter.Value];
+          IDO.Protocol.IDOUpdateProperty updateProperty = updateItem.Properties[definitionParameter.Value];
           IDO.Protocol.InvokeParameter invokeParameter = response.Parameters[i];
           if (invokeParameter.IsNull)
             updateProperty.Value = IDO.Protocol.IDONull.Value.ToString();
@@ -982,7 +982,7 @@ namespace Dorsatix.IDO.DataAccess
         PostQueryMethodSequence pqSeq = PostQueryMethodSequence.Parse(requestData.PostQueryCommand);
         // Every post-query method runs for every returned row, in order; by-ref results are
         // written back into that row.
-        for (int insert = 0; insert < responseData.Items.Count; insert++)
+        for (int row = 0; row < responseData.Items.Count; row++)
         {
           for (int meth = 0; meth < pqSeq.Methods.Count; meth++)
           {
@@ -990,7 +990,7 @@ namespace Dorsatix.IDO.DataAccess
             IDO.Protocol.IDOMethod idoMethod = pqSeq.Methods[meth];
             invokeRequest.IDOName = this.CommandContext.VirtualIDO.Name;
             invokeRequest.MethodName = idoMethod.Name;
-            SetInvokeParameters(invokeRequest, idoMethod, responseData, insert);
+            SetInvokeParameters(invokeRequest, idoMethod, responseData, row);
             IDO.Protocol.InvokeResponseData invokeResponse = this.CommandContext.VirtualIDO.Invoke(invokeRequest);
             // A standard error return stops the load with the method's message, or a generic one
             // when the message is empty.
@@ -1006,7 +1006,7 @@ namespace Dorsatix.IDO.DataAccess
               
               MGException.Throw(msg);
             }
-            GetInvokeByRefParameters(invokeResponse, idoMethod, responseData, insert);
+            GetInvokeByRefParameters(invokeResponse, idoMethod, responseData, row);
           }
         }
       }
@@ -1163,10 +1163,10 @@ namespace Dorsatix.IDO.DataAccess
 
     private void CopyTransientAttributes(IDO.Protocol.IDOUpdateItem updateItem, IDO.Protocol.IDOUpdateItem refreshItem)
     {
-      IDO.Protocol.ISupportsTransientAttributes isourceAtts = updateItem as IDO.Protocol.ISupportsTransientAttributes;
-      IDO.Protocol.ISupportsTransientAttributes itargAtts = refreshItem as IDO.Protocol.ISupportsTransientAttributes;
-      foreach (string key in isourceAtts.TransientAttributes.Keys)
-        itargAtts.TransientAttributes.Add(key, isourceAtts.TransientAttributes[key]);
+      IDO.Protocol.ISupportsTransientAttributes sourceAtts = updateItem as IDO.Protocol.ISupportsTransientAttributes;
+      IDO.Protocol.ISupportsTransientAttributes targetAtts = refreshItem as IDO.Protocol.ISupportsTransientAttributes;
+      foreach (string key in sourceAtts.TransientAttributes.Keys)
+        targetAtts.TransientAttributes.Add(key, sourceAtts.TransientAttributes[key]);
     }
 
     private void SetBookmark(Bookmark bookmark, bool first, object[] record, IList<int> indices)

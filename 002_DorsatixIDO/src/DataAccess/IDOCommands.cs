@@ -61,15 +61,15 @@ namespace Dorsatix.IDO.DataAccess
     public override bool Execute()
     {
       // Stays 0 when the procedure reports no integer return value, so execution continues.
-      int intReturank = 0;
+      int returnValue = 0;
       bool continueExecution = true;
 
       this.responseData = CommandRunner.InvokeStoredProc(requestData);
-      if (this.responseData.HasIntegerReturnValue(out intReturank))
+      if (this.responseData.HasIntegerReturnValue(out returnValue))
       {
         // Return values of 5 or more stop further execution; lower values, including negatives,
         // let it continue.
-        continueExecution = intReturank < 5;
+        continueExecution = returnValue < 5;
       }
       return continueExecution;
     }

@@ -48,19 +48,19 @@ namespace Dorsatix.IDO.DataAccess
                             {
                                 // If this bubbles up to the parent, then this will become its outer exception and need
                                 // a collection id.  Assure that the nested IDO has one.
-                                string idoCollectioID = nestedRequest.CollectionID;
+                                string idoCollectionID = nestedRequest.CollectionID;
 
                                 // An empty collection id would leave the wrapping exception
                                 // without a way to name the failing collection, so the IDO name
                                 // stands in.
-                                if (string.IsNullOrEmpty(idoCollectioID))
+                                if (string.IsNullOrEmpty(idoCollectionID))
                                 {
-                                    idoCollectioID = nestedRequest.IDOName;
+                                    idoCollectionID = nestedRequest.IDOName;
                                 }
 
                                 // Wraps the nested failure with the parent item number; other
                                 // exception types pass through unwrapped.
-                                throw new UpdateCollectionException(item.ItemNumber, idoCollectioID, within);
+                                throw new UpdateCollectionException(item.ItemNumber, idoCollectionID, within);
                             }                            
                         }
                     }

@@ -23,7 +23,7 @@ namespace Dorsatix.IDO.Metadata
         MetaDataReader GetIDOReader(string projectFilter, string idoFilter, string userID);
         
         //Readers for schema definitions
-        MetaDataReader GetTablesReader(string id0Name, int developmentFlag);
+        MetaDataReader GetTablesReader(string idoName, int developmentFlag);
         MetaDataReader GetPropertyReader(string idoName, int developmentFlag);
         MetaDataReader GetMethodReader(string idoName, int developmentFlag);
         MetaDataReader GetMethodParametersReader(string idoName, string methodFilter, int developmentFlag);
