@@ -128,7 +128,7 @@ IF @@ROWCOUNT = 0
             cmd.Parameters.Add("@devFlag", System.Data.SqlDbType.Int);
             cmd.Parameters["@devFlag"].Value = this.DevelopmentFlag;
 
-            cmd.Parameters.Add("@methodName", SqlDbType.NVarChar, 80);
+            cmd.Parameters.Add("@methodName", SqlDbType.NVarChar, DBColumnLength.MethodName);
             cmd.Parameters.Add("@methodType", System.Data.SqlDbType.Int);
             cmd.Parameters.Add("@txnFlag", System.Data.SqlDbType.SmallInt);
 
@@ -166,19 +166,19 @@ IF @@ROWCOUNT = 0
             cmd.CommandType = CommandType.Text;
             cmd.CommandText = UPDATE_EXTENSION_CLASS_ASSOCIATION_CMD;
 
-            cmd.Parameters.Add("@asmName", System.Data.SqlDbType.NVarChar, 80);
+            cmd.Parameters.Add("@asmName", System.Data.SqlDbType.NVarChar, DBColumnLength.AssemblyName);
             cmd.Parameters["@asmName"].Value = asmName;
 
-            cmd.Parameters.Add("@clsNamespace", System.Data.SqlDbType.NVarChar, 80);
+            cmd.Parameters.Add("@clsNamespace", System.Data.SqlDbType.NVarChar, DBColumnLength.ClassNamespace);
             cmd.Parameters["@clsNamespace"].Value = clsMetadata.ClassNamespace;
 
-            cmd.Parameters.Add("@clsName", System.Data.SqlDbType.NVarChar, 80);
+            cmd.Parameters.Add("@clsName", System.Data.SqlDbType.NVarChar, DBColumnLength.ClassName);
             cmd.Parameters["@clsName"].Value = clsMetadata.ClassName;
 
             cmd.Parameters.Add("@idoName", System.Data.SqlDbType.NVarChar, 80);
             cmd.Parameters["@idoName"].Value = clsMetadata.IDOName;
 
-            cmd.Parameters.Add("@lockBy", System.Data.SqlDbType.NVarChar, 80);
+            cmd.Parameters.Add("@lockBy", System.Data.SqlDbType.NVarChar, DBColumnLength.UserName);
             cmd.Parameters["@lockBy"].Value = this.LockedBy;
 
             cmd.Parameters.Add("@devFlag", System.Data.SqlDbType.Int);
@@ -213,16 +213,16 @@ IF @@ROWCOUNT = 0
             cmd.CommandText = ASSEMBLY_IMPORT_COMMAND;
             
 
-            cmd.Parameters.Add("@asmName", System.Data.SqlDbType.NVarChar, 80);
+            cmd.Parameters.Add("@asmName", System.Data.SqlDbType.NVarChar, DBColumnLength.AssemblyName);
             cmd.Parameters["@asmName"].Value = asmName;
 
-            cmd.Parameters.Add("@fileName", System.Data.SqlDbType.NVarChar, 80);
+            cmd.Parameters.Add("@fileName", System.Data.SqlDbType.NVarChar, DBColumnLength.AssemblyFileName);
             cmd.Parameters["@fileName"].Value = fullName.Name;
 
-            cmd.Parameters.Add("@fullName", System.Data.SqlDbType.NVarChar, 200);
+            cmd.Parameters.Add("@fullName", System.Data.SqlDbType.NVarChar, DBColumnLength.AssemblyFullName);
             cmd.Parameters["@fullName"].Value = fullName.ToString();
 
-            cmd.Parameters.Add("@lockBy", System.Data.SqlDbType.NVarChar, 80);
+            cmd.Parameters.Add("@lockBy", System.Data.SqlDbType.NVarChar, DBColumnLength.UserName);
             cmd.Parameters["@lockBy"].Value = this.LockedBy;
 
             cmd.Parameters.Add("@devFlag", System.Data.SqlDbType.Int);
@@ -258,7 +258,7 @@ IF @@ROWCOUNT = 0
                 cmd.Parameters.Add("@idoName", SqlDbType.NVarChar, 80);
                 cmd.Parameters["@idoName"].Value = idoName;
 
-                cmd.Parameters.Add("@lockBy", SqlDbType.NVarChar, 80);
+                cmd.Parameters.Add("@lockBy", SqlDbType.NVarChar, DBColumnLength.UserName);
                 cmd.Parameters["@lockBy"].Value = this.LockedBy;
 
                 cmd.Parameters.Add("@devFlag", System.Data.SqlDbType.Int);

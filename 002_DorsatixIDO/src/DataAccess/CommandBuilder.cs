@@ -113,7 +113,7 @@ namespace Dorsatix.IDO.DataAccess
 
 			// Add the TOP modifier if a limit is given
 			if (requestData.RecordCap == -1)
-				topClause = string.Format(" TOP {0} ", SqlLiteral.Format(200 + (requestData.EnableBookmark ? 1 : 0)));
+				topClause = string.Format(" TOP {0} ", SqlLiteral.Format(IDORuntime.DefaultRecordCap + (requestData.EnableBookmark ? 1 : 0)));
 			else if (requestData.RecordCap > 0)
 				topClause = string.Format(" TOP {0} ", SqlLiteral.Format(requestData.RecordCap + (requestData.EnableBookmark ? 1 : 0)));
 

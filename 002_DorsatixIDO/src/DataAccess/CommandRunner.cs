@@ -339,7 +339,7 @@ namespace Dorsatix.IDO.DataAccess
         if (requestData.RecordCap == 0)
             recordCap = responseData.Items.Count;  // no record cap...all rows will be returned.
         else if (requestData.RecordCap == -1)
-          recordCap = 200;
+          recordCap = IDORuntime.DefaultRecordCap;
         else
           recordCap = requestData.RecordCap;
 
@@ -411,7 +411,7 @@ namespace Dorsatix.IDO.DataAccess
           {
             // Same RecordCap rules as the standard load: positive is the cap, 0 is unlimited,
             // anything else gives 200.
-            int recordCount = 200;
+            int recordCount = IDORuntime.DefaultRecordCap;
             if (requestData.RecordCap > 0)
                recordCount = requestData.RecordCap;
             else if (requestData.RecordCap == 0)
@@ -613,7 +613,7 @@ namespace Dorsatix.IDO.DataAccess
               if (step.Method.MessageParameterIndex != -1)
                 msg = response.Parameters[step.Method.MessageParameterIndex].Value;
               else
-                msg = this.GetAppMessage("E_FRM_CUSTOM_SAVE_FAILED", step.Method.Name);
+                msg = this.GetAppMessage(IDOMessages.ErrCustomSaveMethodFailed, step.Method.Name);
               MGException.Throw(msg);
             }
             UpdateCustomSaveOutputProperties(updateItem, step, response);
@@ -727,18 +727,18 @@ namespace Dorsatix.IDO.DataAccess
       {
         string msgId;
         if (action == IDO.Protocol.UpdateAction.Update.ToString())
-          msgId = "E=FRM_OPTIMISTIC_LOCK_FAIL_UPDATE";
+          msgId = IDOMessages.ErrOptimistLockUpdate;
         else if (action == IDO.Protocol.UpdateAction.Delete.ToString())
-          msgId = "E=FRM_OPTIMISTIC_LOCK_FAIL_DELETE";
+          msgId = IDOMessages.ErrOptimistLockDelete;
         else if (action == IDO.Protocol.UpdateAction.Insert.ToString())
-          msgId = "E_FRM_INSERT_FAILED";
+          msgId = IDOMessages.ErrInsertFailed;
         else
-          msgId = "E_FRM_BASE_TABLE_UPDATE_FAILED";
+          msgId = IDOMessages.ErrBaseTableSaveFailed;
         MGException.Throw(this.GetAppMessage(msgId));
       }
       else if (result > 1)
       {
-        string msgId = "E=FRM_INVALID_IDO_SAVE_MULTIPLE_RECS";
+        string msgId = IDOMessages.ErrInvalidIDOSaveMultRecs;
         string msg = this.GetAppMessage(msgId, idoDef.Name);
         MGException.Throw(msg);
       }

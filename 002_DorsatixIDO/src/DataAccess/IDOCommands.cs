@@ -69,7 +69,7 @@ namespace Dorsatix.IDO.DataAccess
       {
         // Return values of 5 or more stop further execution; lower values, including negatives,
         // let it continue.
-        continueExecution = returnValue < 5;
+        continueExecution = returnValue < MethodResultCode.MinError;
       }
       return continueExecution;
     }

@@ -24,7 +24,7 @@ internal class InvokeCommand: IDOCommand
 		responseData = CommandRunner.Invoke(requestData);
 
 		if (responseData.HasIntegerReturnValue(out retval))
-			ok = retval < 5; // don't rollback on SoftError
+			ok = retval < MethodResultCode.MinError; // don't rollback on SoftError
 
 		return ok;
 	}

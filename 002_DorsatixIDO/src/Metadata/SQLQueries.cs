@@ -73,10 +73,10 @@ namespace Dorsatix.IDO.Metadata
 
             // The user ID is passed as is; if it is null, no development row can match and only
             // base rows are returned.
-            SqlParameter parm = cmd.Parameters.Add("@userID", SqlDbType.VarChar, 80);
+            SqlParameter parm = cmd.Parameters.Add("@userID", SqlDbType.VarChar, DBColumnLength.UserName);
             parm.Value = userID;
 
-            parm = cmd.Parameters.Add("@projFilter", SqlDbType.VarChar, 80);
+            parm = cmd.Parameters.Add("@projFilter", SqlDbType.VarChar, DBColumnLength.ProjectName);
             // Empty or null filters are sent as DBNull so the ISNULL in the query turns them into
             // '%'.
             if (TextUtil.IsEmpty(projectFilter))
@@ -127,7 +127,7 @@ namespace Dorsatix.IDO.Metadata
                 "FROM [ido].[Collections] [col] " +
                 "WHERE [col].[ServerName] LIKE ISNULL(@projFilter,'%') ";
 
-            SqlParameter parm = cmd.Parameters.Add("@projFilter", SqlDbType.VarChar, 80);
+            SqlParameter parm = cmd.Parameters.Add("@projFilter", SqlDbType.VarChar, DBColumnLength.ProjectName);
             if (TextUtil.IsEmpty(projectFilter))
                 parm.Value = DBNull.Value;
             else
@@ -397,7 +397,7 @@ namespace Dorsatix.IDO.Metadata
             parm = cmd.Parameters.Add("@idoName", SqlDbType.VarChar, 80);
             parm.Value = idoName;
 
-            parm = cmd.Parameters.Add("@methodName", SqlDbType.VarChar, 80);
+            parm = cmd.Parameters.Add("@methodName", SqlDbType.VarChar, DBColumnLength.MethodName);
             if (methodFilter == null)
                 parm.Value = DBNull.Value;
             else
@@ -580,7 +580,7 @@ namespace Dorsatix.IDO.Metadata
                 includeAssemblyImage ? AssemblyImageExpr : NULLExpr,
                 includeAssemblyImage ? AssemblySymbolsExpr : NULLExpr);
 
-            SqlParameter parm = cmd.Parameters.Add("@AssemblyName", System.Data.SqlDbType.NVarChar, 80);
+            SqlParameter parm = cmd.Parameters.Add("@AssemblyName", System.Data.SqlDbType.NVarChar, DBColumnLength.AssemblyName);
             if (assemblyName == null)
                 parm.Value = DBNull.Value;
             else
