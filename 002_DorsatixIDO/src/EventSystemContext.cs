@@ -50,8 +50,7 @@ namespace Dorsatix.IDO
                 // Returns the folder of this assembly with its trailing backslash, for example
                 // C:\App\Bin\ for C:\App\Bin\Core.dll.
                 string location = Assembly.GetAssembly(typeof(EventSystemContext)).Location;
-                string result = location.Substring(0, location.LastIndexOf('\\') + 1);
-                return result;
+                return location.Substring(0, location.LastIndexOf('\\') + 1);
             }
         }
 

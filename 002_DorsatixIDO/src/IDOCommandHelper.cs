@@ -31,7 +31,7 @@ namespace Dorsatix.IDO
 			if (includeClassNotesFlag)
 			{
 				InvokeResponseData iRD = this.Invoke("ClassNotes", "GetClassNotesFlag", gPIRD.PrimaryBaseTable, IDONull.Value);
-				gPIRD.ClassNotesExist = iRD.Parameters[1].GetValue<byte>() == 0 ? false : true;
+				gPIRD.ClassNotesExist = iRD.Parameters[1].GetValue<byte>() != 0;
 			}
 
 			return gPIRD;

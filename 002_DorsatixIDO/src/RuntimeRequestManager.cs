@@ -178,9 +178,7 @@ namespace Dorsatix.IDO
         public IDOSuspendInfo GetIDOSuspendEventInfo(string ido, string idoEvent)
         {
             // Every event reports IDOSuspendInfo.None here; ido and idoEvent are not consulted.
-            IDOSuspendInfo info = IDOSuspendInfo.None;
-
-            return info;
+            return IDOSuspendInfo.None;
         }
 
         #endregion // public members

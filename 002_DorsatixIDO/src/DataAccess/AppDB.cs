@@ -360,7 +360,7 @@ namespace Dorsatix.IDO.DataAccess
 				cmd.Connection = this.Connection;
 				// Every command run through here gets the profile's timeout. This overrides
 				// whatever timeout the caller set.
-				cmd.CommandTimeout = (int)Profile.DBTimeout;
+				cmd.CommandTimeout = Profile.DBTimeout;
 				LogSqlCommand(cmd);
 				// Cleared before every command, so InfoMessages only ever holds the messages of
 				// the most recent command. If that command produced none, it holds an empty

@@ -259,7 +259,7 @@ namespace Dorsatix.IDO.DataAccess
 
 		private string CreateBookmarkClause(LoadCollectionRequestData requestData)
 		{
-			string compOperatorFwd, compOperatorRev, valueLiteral;
+			string compOperatorFwd, compOperatorRev;
 			string[] literals;
 
 			Bookmark bookmark = Bookmark.FromXml(requestData.Bookmark);
@@ -1246,8 +1246,7 @@ namespace Dorsatix.IDO.DataAccess
 		/// <returns>The <code>SqlParameter</code></returns>
 		private SqlParameter CreateParameterForProperty(Property propertyDef)
 		{
-			SqlParameter param = null;
-			param = new SqlParameter();
+			SqlParameter param = new SqlParameter();
 			param.ParameterName = propertyDef.SqlParameterName;
 			param.SqlDbType = propertyDef.SqlDbType;
 

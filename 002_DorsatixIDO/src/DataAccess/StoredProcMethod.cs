@@ -116,7 +116,7 @@ namespace Dorsatix.IDO.DataAccess
 					if (p.Direction != ParameterDirection.Input)
 					{
 						// Database nulls in output parameters become the IDO null marker text.
-						if (p.Value == (object)DBNull.Value)
+						if (p.Value == DBNull.Value)
 						{
 							Parameters[i].Value = IDONull.Value.ToString();
 						}

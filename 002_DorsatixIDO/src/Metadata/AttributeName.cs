@@ -212,8 +212,7 @@ namespace Dorsatix.IDO.Metadata
         /// </summary>
         public static AttributeName FromString(string name)
         {
-            AttributeName result = null;
-            return result;
+            return null;
         }
 
         public static IEnumerable<string> AttributeNames
