@@ -78,8 +78,6 @@ namespace Talverix
                     CreatedFile.Close();
                 }
 
-                System.Data.IDataReader idrConfigDBDataReader = null;
-
                 try
                 {
 
@@ -239,8 +237,6 @@ namespace Talverix
                 CreatedFile.Close();
             }
 
-            System.Data.IDataReader idrConfigDBDataReader = null;
-
 
             try
             {
@@ -352,8 +348,6 @@ namespace Talverix
             // caller.
             Content = "";
 
-            System.Data.IDataReader idrConfigDBDataReader = null;
-
             try
             {
 
@@ -416,7 +410,6 @@ namespace Talverix
                         // err4.
                         WriteStencilContentToTextFile(GetStencilArchivePath(Job), Content);
 
-                        var comparer = StringComparer.OrdinalIgnoreCase;
                         SerialPort serialPort = new SerialPort();
 
                         serialPort.PortName = strCOMPortName;
@@ -495,23 +488,23 @@ namespace Talverix
         /// Extension method to write stencil content to .txt file (for archive purpose)
         /// </summary>
         [IDOMethod]
-        public int WriteStencilContentToTextFile(string strFilePAth, string strContentText)
+        public int WriteStencilContentToTextFile(string strFilePath, string strContentText)
         {
             FileStream CreatedFile;
             int WriteStencilContentToTextFileRetVal = 0;
 
             // KILL file if exist first
-            if (System.IO.File.Exists(strFilePAth))
-                File.Delete(strFilePAth);
+            if (System.IO.File.Exists(strFilePath))
+                File.Delete(strFilePath);
 
             // Create text file
-            if (!File.Exists(strFilePAth))
+            if (!File.Exists(strFilePath))
             {
-                CreatedFile = File.Create(strFilePAth);
+                CreatedFile = File.Create(strFilePath);
                 CreatedFile.Close();
             }
 
-            File.AppendAllText(strFilePAth, strContentText);
+            File.AppendAllText(strFilePath, strContentText);
             return WriteStencilContentToTextFileRetVal;
         }
 

@@ -28,8 +28,7 @@ namespace Talverix.My.Resources
                 // each create one, and the last assignment wins.
                 if (object.ReferenceEquals(resourceMan, null))
                 {
-                    ResourceManager temp = new ResourceManager("Talverix.Resources", typeof(Resources).Assembly);
-                    resourceMan = temp;
+                    resourceMan = new ResourceManager("Talverix.Resources", typeof(Resources).Assembly);
                 }
 
                 return resourceMan;
