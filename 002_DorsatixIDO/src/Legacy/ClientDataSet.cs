@@ -22,13 +22,13 @@ namespace Dorsatix.IDO.Legacy
         {
             // Eight columns share one byte, most significant bit first: column 10 reads byte 1
             // with mask 0x20.
-            int ord = col / 8;
-            byte pow = (byte)(0x80 >> (col % 8));
+            int byteIndex = col / 8;
+            byte mask = (byte)(0x80 >> (col % 8));
 
             // Throws if the array was not a System.Array, since the cast in the constructor yields
             // null.
-            byte flagValue = (byte)this.mBitflagArray.GetValue(ord,  flagIndex, row);
-            return (flagValue & pow) != 0;
+            byte flagValue = (byte)this.mBitflagArray.GetValue(byteIndex,  flagIndex, row);
+            return (flagValue & mask) != 0;
         }
     }
 
